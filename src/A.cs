@@ -17,11 +17,12 @@ using FFG.JIME.Actions;
 using HutongGames.PlayMaker;
 using HutongGames.PlayMaker.Actions;
 using UnityEngine;
+using A = JiMEHistorias.Acoes;
 
 namespace JiMEHistorias
 {
     /// Ajudantes para escrever roteiros PlayMaker sem decorar construtores.
-    public static class A
+    public static class Acoes
     {
         /// Cria uma ação já com todos os campos de referência preenchidos.
         public static T Nova<T>(Action<T> cfg = null) where T : FsmStateAction, new()
