@@ -408,7 +408,7 @@ namespace JiMEHistorias
             }
         }
 
-        [HarmonyPatch(new[] { typeof(int), typeof(bool) })]
+        [HarmonyPatch]
         static class PatchPecaProibida
         {
             // Selects the GetTile overload taking (int, bool).
@@ -488,7 +488,7 @@ namespace JiMEHistorias
             }
         }
 
-        [HarmonyPatch(typeof(Resources), nameof(Resources.Load), new[] { typeof(string), typeof(Type) })]
+        [HarmonyPatch]
         static class PatchResourcesLoad
         {
             static MethodBase TargetMethod() =>

@@ -50,9 +50,14 @@ namespace JiMEHistorias.Testes
             if (aplicados) return;
             aplicados = true;
             var harmony = new Harmony("callalor.jime.historias");
+            var falhas = new List<string>();
             foreach (Type t in typeof(Plugin).Assembly.GetTypes())
                 if (t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0)
-                    harmony.CreateClassProcessor(t).Patch();
+                {
+                    try { harmony.CreateClassProcessor(t).Patch(); }
+                    catch (Exception e) { falhas.Add(t.FullName + ": " + e.GetBaseException().Message); }
+                }
+            if (falhas.Count > 0) throw new InvalidOperationException(string.Join("\n", falhas));
         }
     }
 }

@@ -7,7 +7,7 @@ using FFG.Common;
 using FFG.JIME;
 using UnityEngine;
 
-public static class Conteudo
+public static partial class Conteudo
 {
     /// <summary>The game's own texts that its screens show.</summary>
     public static readonly Dictionary<string, string> TextosDoJogo = new Dictionary<string, string>
