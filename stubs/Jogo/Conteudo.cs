@@ -45,6 +45,7 @@ public static partial class Conteudo
         Jogo.AddComponent<AudioController>();
         Jogo.AddComponent<PersistentGameObject>();
         Jogo.AddComponent<GameController>();
+        Jogo.AddComponent<DarkTonic.MasterAudio.PlaylistController>().ControllerName = "PlaylistControllerGame";
 
         var raiz = new GameObject("UI Root");
         raiz.AddComponent<UIPanel>();
