@@ -34,7 +34,11 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.Todos<T>().ToArray();
         public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation { isDone = true };
-        public static void UnloadAsset(Object assetToUnload) { }
+        /// <summary>Frees the asset: one the game ships is read again when next loaded, any other is gone.</summary>
+        public static void UnloadAsset(Object assetToUnload)
+        {
+            if (assetToUnload != null && !ResourcesAPI.registro.ContainsValue(assetToUnload)) Object.DestroyImmediate(assetToUnload);
+        }
     }
 
     public static class Debug

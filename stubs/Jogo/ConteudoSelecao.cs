@@ -1,0 +1,56 @@
+// Stand-in for the game itself: the host's side that adds to the title screen built by Titulo the
+// game setup with its campaign and hero selection (one slot per hero, each with its portrait and name), a
+// sprite of the game's main atlas and the loading screen's texture. Parts already there are kept.
+using System.Collections.Generic;
+using FFG.JIME;
+using UnityEngine;
+
+public static partial class Conteudo
+{
+    /// <summary>The setup controller of the title screen, with its hero selection.</summary>
+    public static GameSetupController SelecaoHerois(int vagas = 12)
+    {
+        var ui = Interface.gameObject;
+        var titulo = Interface.PanelTitlescreen;
+        var setup = titulo.GetComponentInChildren<GameSetupController>(true)
+            ?? Filho<GameSetupController>(titulo, "Panel_GameSetup");
+        if (setup.CampaignSelectController == null)
+            setup.CampaignSelectController = Filho<CampaignSelectController>(setup.gameObject, "CampaignSelect");
+        if (setup.HeroSelectController == null)
+        {
+            var selecao = setup.HeroSelectController = Filho<HeroSelectController>(setup.gameObject, "HeroSelect");
+            var slots = new List<HeroSelectionSlot>();
+            for (int i = 0; i < vagas; i++)
+            {
+                var slot = Filho<HeroSelectionSlot>(selecao.gameObject, "HeroSelectionSlot_" + i);
+                slot.HeroPortrait = Filho<UITexture>(slot.gameObject, "Texture_Portrait");
+                slot.HeroPortrait.width = 150; slot.HeroPortrait.height = 300; slot.HeroPortrait.depth = 5;
+                slot.LabelName = Filho<UILabel>(slot.gameObject, "Label_Name");
+                slot.LabelName.height = 30; slot.LabelName.depth = 6;
+                slot.Controller = selecao;
+                slots.Add(slot);
+            }
+            typeof(HeroSelectController).GetField("HeroSelectionSlots", System.Reflection.BindingFlags.Instance
+                | System.Reflection.BindingFlags.NonPublic).SetValue(selecao, slots);
+        }
+
+        bool temAtlas = false;
+        foreach (var s in ui.GetComponentsInChildren<UISprite>(true))
+            if ((s.atlas as Object)?.name == "Atlas_Main") temAtlas = true;
+        if (!temAtlas)
+        {
+            var atlas = ScriptableObject.CreateInstance<NGUIAtlas>();
+            atlas.name = "Atlas_Main";
+            atlas.Sprites.AddRange(new[] { "Generic_Color", "Button_Background" });
+            var fundo = Filho<UISprite>(titulo, "Sprite_Background");
+            fundo.atlas = atlas; fundo.spriteName = "Button_Background";
+        }
+
+        if (Interface.TextureLoadingScreen == null)
+        {
+            var carregando = Interface.TextureLoadingScreen = Filho<UITexture>(ui, "Texture_LoadingScreen");
+            carregando.width = 1920; carregando.height = 1080;
+        }
+        return setup;
+    }
+}
