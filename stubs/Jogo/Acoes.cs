@@ -86,7 +86,6 @@ namespace FFG.JIME.Actions
     public class DisplayMessageCancelConfirm : DisplayMessageBase
     {
         public LocalizationPacket ConfirmLabel, CancelLabel;
-        public FsmEvent ConfirmEvent, CancelEvent;
         public override void PerformAction()
         {
             if (_popup == null) { Finish(); return; }
@@ -95,7 +94,7 @@ namespace FFG.JIME.Actions
         void OnDecision(bool confirmed)
         {
             _popup.Close();
-            Fsm.Event(confirmed ? ConfirmEvent : CancelEvent);
+            Fsm.Event(confirmed ? "CONFIRM" : "CANCEL");
             Finish();
         }
     }

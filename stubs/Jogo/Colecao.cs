@@ -61,6 +61,9 @@ namespace FFG.JIME
         public static AdventureModel GetAdventure(int id, bool owned)
             => (banco?.Campaigns ?? new CampaignModel[0]).Where(c => c != null)
                 .SelectMany(c => c.Adventures ?? new AdventureModel[0]).FirstOrDefault(a => a != null && a.Id == id);
+        /// <summary>Host side: the encounters of the owned boxes, which the map's item search draws from.</summary>
+        internal static IEnumerable<EncounterModel> EncontrosPossuidos()
+            => Produtos(true).SelectMany(p => p.Encounters ?? new EncounterModel[0]).Where(e => e != null);
         public static EncounterModel GetEncounter(int id) => s_allEncounters.TryGetValue(id, out var e) ? e : null;
         public static bool OwnsEncounter(int id) => s_ownedEncounters.ContainsKey(id);
     }

@@ -28,9 +28,11 @@ public static partial class Conteudo
 
     static readonly string[] NomesHerois = { "1_Aragorn", "2_Legolas", "3_Gimli", "4_Bilbo", "5_Balin", "6_Beravor", "7_Elena", "8_Gandalf", "9_Bifur" };
 
-    /// <summary>The database, globals, prefabs and music; then UserCollectionManager.Initialize.</summary>
+    /// <summary>The database, globals, prefabs and music (built once); then UserCollectionManager.Initialize.</summary>
     public static JIME_Database Banco()
     {
+        // The database is one asset for the whole session: later calls initialize the collection anew
+        if (Database != null) { UserCollectionManager.Initialize(Database); return Database; }
         var textos = new Dictionary<string, string>();
         var b = Basica = Modelo<ProductModel>(1, "Base");
         b.Type = ProductModel.ExpansionType.Base;

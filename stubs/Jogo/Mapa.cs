@@ -99,19 +99,18 @@ namespace FFG.JIME
 
 namespace FFG.JIME.Builders
 {
+    /// <summary>Tiles is the set the bucket holds; the draw takes tiles out of it until Reset.</summary>
     public class TileBucket : MonoBehaviour
     {
         public Tile[] Tiles = new Tile[0];
-        [SerializeField] Tile[] _allTiles;
+        [NonSerialized] List<Tile> monte;
+
+        internal List<Tile> Monte => monte ?? (monte = Tiles.Where(t => t != null).ToList());
 
         /// <summary>Puts every tile of the set back in the bucket.</summary>
-        public void Reset()
-        {
-            if (_allTiles == null) _allTiles = Tiles.ToArray();
-            Tiles = _allTiles.ToArray();
-        }
-        public bool Contains(int hashId) => Tiles.Any(t => t != null && t.Model != null && t.Model.HashId == hashId);
-        public void RemoveTile(int hashId) => Tiles = Tiles.Where(t => t == null || t.Model == null || t.Model.HashId != hashId).ToArray();
+        public void Reset() { monte = Tiles.Where(t => t != null).ToList(); }
+        public bool Contains(int hashId) => Monte.Any(t => t != null && t.Model != null && t.Model.HashId == hashId);
+        public void RemoveTile(int hashId) => Monte.RemoveAll(t => t != null && t.Model != null && t.Model.HashId == hashId);
     }
 
     public class SectionBuilder : MonoBehaviour
@@ -142,9 +141,10 @@ namespace FFG.JIME.Builders
         public Map Map { get; private set; }
 
         /// <summary>
-        /// Builds the board: the bucket is refilled, each section draws its reserved tiles and then
-        /// random ones up to its minimum, its encounters go onto its tiles, and the item-search pool
-        /// takes the owned encounters no section uses.
+        /// Builds the board: the bucket is refilled, every section takes its reserved tiles, then
+        /// each draws random ones up to its minimum; its tile encounters go onto their tiles and
+        /// its other encounters onto its tiles in turn, and the item-search pool takes the owned
+        /// encounters no section uses.
         /// </summary>
         public void CreateMap(int adventureId, int seed)
         {
@@ -161,21 +161,35 @@ namespace FFG.JIME.Builders
                     var tile = pedida != null ? GetTile(pedida.Model.HashId, false) : null;
                     if (tile != null) s.Tiles.Add(tile);
                 }
+                Map.Sections.Add(s);
+            }
+            for (int i = 0; i < Sections.Length; i++)
+            {
+                var b = Sections[i];
+                var s = Map.Sections[i];
                 while (s.Tiles.Count < b.MinimumSpaces)
                 {
-                    var livres = StandardTiles.Tiles.Where(t => t != null && t.Model != null && t.Model.HasAny(b.AllowedTileSets)).ToList();
-                    if (livres.Count == 0) livres = StandardTiles.Tiles.Where(t => t != null && t.Model != null).ToList();
+                    var livres = StandardTiles.Monte.Where(t => t != null && t.Model != null && t.Model.HasAny(b.AllowedTileSets)).ToList();
+                    if (livres.Count == 0) livres = StandardTiles.Monte.Where(t => t != null && t.Model != null).ToList();
                     if (livres.Count == 0) break;
                     var tile = GetTile(livres[rng.Next(livres.Count)].Model.HashId, false);
                     if (tile == null) break;
                     s.Tiles.Add(tile);
                 }
-                s.Encounters.AddRange(b.SectionEncounters ?? new EncounterModel[0]);
-                for (int k = 0; k < s.Encounters.Count && s.Tiles.Count > 0; k++) s.Tiles[k % s.Tiles.Count].Encontros.Add(s.Encounters[k]);
-                Map.Sections.Add(s);
+                foreach (var t in s.Tiles) t.Encontros.Clear();
+                foreach (var te in b.TileEncounters ?? new SectionBuilder.TileEncounter[0])
+                {
+                    var t = s.Tiles.FirstOrDefault(x => x.name == te.TileCode);
+                    if (t == null || te.Encounter == null) continue;
+                    t.Encontros.Add(te.Encounter);
+                    s.Encounters.Add(te.Encounter);
+                }
+                var soltos = b.SectionEncounters ?? new EncounterModel[0];
+                s.Encounters.AddRange(soltos);
+                for (int k = 0; k < soltos.Length && s.Tiles.Count > 0; k++) s.Tiles[k % s.Tiles.Count].Encontros.Add(soltos[k]);
             }
             var usados = new HashSet<EncounterModel>(Map.Sections.SelectMany(x => x.Encounters));
-            _randomItemEncounterPool = (SpecifiedEncounterGroup?.OptionalEncounters ?? new EncounterModel[0])
+            _randomItemEncounterPool = UserCollectionManager.EncontrosPossuidos()
                 .Where(e => e != null && !usados.Contains(e)).ToList();
             if (GameController.IsInitialized) GameController.Instance.GameMap = Map;
         }
@@ -184,7 +198,7 @@ namespace FFG.JIME.Builders
         public Tile GetTile(int tileId, bool isCustomTile)
         {
             var balde = isCustomTile ? GetComponentInParent<Adventure>()?.CustomTiles : StandardTiles;
-            var tile = balde?.Tiles.FirstOrDefault(t => t != null && t.Model != null && t.Model.HashId == tileId);
+            var tile = balde?.Monte.FirstOrDefault(t => t != null && t.Model != null && t.Model.HashId == tileId);
             if (tile != null) balde.RemoveTile(tileId);
             return tile;
         }

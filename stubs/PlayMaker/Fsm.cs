@@ -184,6 +184,8 @@ namespace HutongGames.PlayMaker
                 if (v is NamedVariable nv) { var l = Achar(nv); if (l != null) f.SetValue(o, l); }
                 else if (v is NamedVariable[] arr)
                     for (int i = 0; i < arr.Length; i++) { var l = Achar(arr[i]); if (l != null) arr[i] = l; }
+                else if (v is Array itens) { foreach (var item in itens) if (item != null && item.GetType().IsSerializable && !(item is UnityEngine.Object)) Ligar(item, nivel + 1); }
+                else if (v != null && !(v is string) && !(v is UnityEngine.Object) && v.GetType().IsClass && v.GetType().IsSerializable) Ligar(v, nivel + 1);
             }
         }
 
