@@ -39,6 +39,9 @@ namespace JiMEHistorias.Testes
         {
             if (!Logger.Listeners.Contains(Log)) Logger.Listeners.Add(Log);
             lock (Log.Linhas) Log.Linhas.Clear();
+            // Um processo de jogo le o nuvem.txt uma vez; aqui cada teste tem a sua pasta
+            Nuvem.Url = null;
+            Nuvem.Chave = null;
             Conteudo.Limpar();
             Conteudo.Titulo();
             return Carregador.Carregar<Plugin>(pasta ?? PastaNova());
