@@ -24,7 +24,7 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(string url, AudioType audioType)
         {
             tipo = audioType;
-            nome = Path.GetFileNameWithoutExtension(new Uri(url).LocalPath);
+            nome = Path.GetFileNameWithoutExtension(UnityWebRequest.Caminho(url));
         }
         public bool compressed { get; set; }
         public bool streamAudio { get; set; }
@@ -77,16 +77,16 @@ namespace UnityEngine.Networking
             try
             {
                 byte[] dados;
-                var uri = new Uri(url);
-                if (uri.IsFile)
+                if (url.StartsWith("file:", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (!File.Exists(uri.LocalPath)) { Falhar(Result.ConnectionError, "Cannot connect to destination host"); return; }
-                    dados = File.ReadAllBytes(uri.LocalPath);
+                    string arquivo = Caminho(url);
+                    if (!File.Exists(arquivo)) { Falhar(Result.ConnectionError, "Cannot connect to destination host"); return; }
+                    dados = File.ReadAllBytes(arquivo);
                     responseCode = 200;
                 }
                 else
                 {
-                    var pedido = new HttpRequestMessage(new HttpMethod(method), uri);
+                    var pedido = new HttpRequestMessage(new HttpMethod(method), new Uri(url));
                     foreach (var c in cabecalhos) pedido.Headers.TryAddWithoutValidation(c.Key, c.Value);
                     using (var fonte = new System.Threading.CancellationTokenSource(timeout > 0 ? timeout * 1000 : -1))
                     using (var r = await cliente.SendAsync(pedido, fonte.Token))
@@ -108,6 +108,17 @@ namespace UnityEngine.Networking
                 result = Result.Success;
             }
             catch (Exception e) { Falhar(Result.ConnectionError, e.GetBaseException().Message); }
+        }
+
+        /// <summary>
+        /// The local path of a URL. In a file: URL, extra leading slashes fold into one, as a POSIX
+        /// path does ("file:///" + "/tmp/a.ogg" reads /tmp/a.ogg); a drive letter keeps none.
+        /// </summary>
+        internal static string Caminho(string url)
+        {
+            if (!url.StartsWith("file:", StringComparison.OrdinalIgnoreCase)) return new Uri(url).LocalPath;
+            string p = Uri.UnescapeDataString(url.Substring(5)).TrimStart('/');
+            return p.Length > 1 && p[1] == ':' ? p : "/" + p;
         }
 
         void Falhar(Result r, string msg) { error = msg; result = r; }
