@@ -20,32 +20,16 @@ namespace JiMEHistorias.Testes
 {
     public class NarracaoTeste : IDisposable
     {
-        const string Chave = "chave-teste";
         static readonly string[] NoServidor = { "SdA_Msg_N1", "SdA_Msg_N2", "SdA_Msg_TESTE_MSG", "SdA_Msg_OA_ADV_1_REST", "SdA_Msg_OA_CAM_1_CUTSCENE_PROLOGUE" };
-        static readonly Lazy<string> servidor = new Lazy<string>(Subir);
 
         /// <summary>The server, once per run, serving a/ with the test Ogg under each name.</summary>
-        static string Subir()
+        static readonly Lazy<Servidor> servidor = new Lazy<Servidor>(() =>
         {
-            string raiz = Ambiente.PastaNova(), bin = AppContext.BaseDirectory;
-            File.WriteAllText(Path.Combine(raiz, "chave.txt"), Chave);
-            Directory.CreateDirectory(Path.Combine(raiz, "a"));
-            foreach (var n in NoServidor) File.Copy(Path.Combine(bin, "../../../dados/curta.ogg"), Path.Combine(raiz, "a", n + ".ogg"));
-            var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            l.Start();
-            int porta = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var proc = Process.Start(new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(bin, "../../../../stubs/ServidorNuvem/bin/Debug/net10.0/ServidorNuvem.dll"), raiz, porta.ToString() }, RedirectStandardOutput = true });
-            proc.OutputDataReceived += (s, e) => { };
-            proc.BeginOutputReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { proc.Kill(); } catch { } };
-            string url = "http://127.0.0.1:" + porta;
-            using var cliente = new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-            cliente.DefaultRequestHeaders.Add("X-Chave", Chave);
-            for (var w = Stopwatch.StartNew(); w.Elapsed.TotalSeconds < 20; Thread.Sleep(100))
-                try { if (cliente.GetAsync(url + "/a").Result.IsSuccessStatusCode) return url; } catch { }
-            throw new InvalidOperationException("servidor nao subiu");
-        }
+            var s = new Servidor();
+            foreach (var n in NoServidor) File.Copy(Path.Combine(AppContext.BaseDirectory, "../../../dados/curta.ogg"), Path.Combine(s.Pasta, "a", n + ".ogg"));
+            AppDomain.CurrentDomain.ProcessExit += (o, e) => s.Dispose();
+            return s;
+        });
 
         readonly bool historia = FFGPlayerPrefs.GetBool(Narracao.PrefHistoria, true), jogo = FFGPlayerPrefs.GetBool(Narracao.PrefJogo, true);
         readonly string vezes = FFGPlayerPrefs.GetString(Narracao.PrefVezes, Narracao.VezesSempre), saves = SaveLoadUtility.Pasta;
@@ -64,8 +48,7 @@ namespace JiMEHistorias.Testes
         /// <summary>Plug-in folder pointing at the server, then what Awake does past the licence.</summary>
         void Iniciar(params string[] locais)
         {
-            pasta = Ambiente.PastaNova();
-            File.WriteAllLines(Path.Combine(pasta, "nuvem.txt"), new[] { servidor.Value, Chave });
+            pasta = servidor.Value.PastaPlugin();
             Directory.CreateDirectory(Path.Combine(pasta, "narracao"));
             foreach (var n in locais) File.WriteAllBytes(Path.Combine(pasta, "narracao", n), Wav(800));
             plugin = Ambiente.Iniciar(pasta);

@@ -24,6 +24,8 @@ namespace JiMEHistorias.Testes
             string dll = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "ServidorNuvem", "bin", "Debug", "net10.0", "ServidorNuvem.dll");
             processo = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" \"{Pasta}\" {Porta}")
             { RedirectStandardOutput = true, UseShellExecute = false });
+            processo.OutputDataReceived += (s, e) => { };
+            processo.BeginOutputReadLine();
             // Pronto quando responde (403 sem a chave)
             for (var ate = DateTime.Now.AddSeconds(15); DateTime.Now < ate; System.Threading.Thread.Sleep(100))
                 try { using (new TcpClient("127.0.0.1", Porta)) return; } catch (SocketException) { }
