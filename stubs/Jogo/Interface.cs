@@ -313,6 +313,7 @@ namespace FFG.JIME
         public void LoadPage()
         {
             var dir = SaveLoadUtility.GetSaveGamesDir();
+            foreach (var s in Slots) if (s != null) Destroy(s.gameObject);
             Slots.Clear();
             if (!System.IO.Directory.Exists(dir)) return;
             foreach (var d in System.IO.Directory.GetDirectories(dir).OrderBy(x => x))
