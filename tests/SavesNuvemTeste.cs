@@ -1,10 +1,7 @@
 // Cloud saves across PCs: save folders of one account kept in step through the cloud server
 // replacement (run as a child process on a free loopback port), then the sync's rules.
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using FFG.JIME;
 using UnityEngine;
 using Xunit;
@@ -14,56 +11,25 @@ namespace JiMEHistorias.Testes
     public sealed class SavesNuvemTeste : IDisposable
     {
         readonly string raiz = Ambiente.PastaNova();
-        readonly Process servidor;
-        readonly int porta;
+        readonly Servidor servidor = new Servidor();
 
         public SavesNuvemTeste()
         {
-            var dados = Directory.CreateDirectory(Path.Combine(raiz, "servidor")).FullName;
-            File.WriteAllText(Path.Combine(dados, "chave.txt"), "k1");
-            File.WriteAllText(Path.Combine(dados, "contas.txt"), "ana tokA\nbia tokB\n");
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start(); porta = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-            var sln = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(sln, "JiMEHistorias.sln"))) sln = Path.GetDirectoryName(sln.TrimEnd('/', '\\'));
-            var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            info.ArgumentList.Add(Path.Combine(sln, "stubs/ServidorNuvem/bin/Debug/net10.0/ServidorNuvem.dll"));
-            info.ArgumentList.Add(dados);
-            info.ArgumentList.Add(porta.ToString());
-            servidor = Process.Start(info);
-            // Pronto quando avisa que ouve: uma conexao durante o Start do HttpListener pode derruba-lo
-            var pronto = new System.Threading.ManualResetEventSlim();
-            servidor.OutputDataReceived += (s, e) => { if (e.Data?.Contains("ouvindo") == true) pronto.Set(); };
-            servidor.ErrorDataReceived += (s, e) => { };
-            servidor.BeginOutputReadLine(); servidor.BeginErrorReadLine();
-            if (!pronto.Wait(10000)) { servidor.Kill(true); Assert.Fail("servidor nao abriu"); }
+            File.WriteAllText(Path.Combine(servidor.Pasta, "contas.txt"), "ana tokA\nbia tokB\n");
         }
 
         public void Dispose()
         {
-            Esperar(() => !SavesNuvem.Sincronizando);
+            Esperar.Ate(() => !SavesNuvem.Sincronizando);
             Nuvem.Url = Nuvem.Chave = null;
             SavesNuvem.Usuario = SavesNuvem.Token = null;
             SaveLoadUtility.Pasta = null;
-            servidor.Kill(true); servidor.WaitForExit(5000); servidor.Dispose();
+            servidor.Dispose();
             try { Directory.Delete(raiz, true); } catch { }
         }
 
-        /// <summary>Waits in real time (frames running) until the condition holds, at most 10 s.</summary>
-        static bool Esperar(Func<bool> condicao)
-        {
-            var relogio = Stopwatch.StartNew();
-            while (!condicao())
-            {
-                if (relogio.Elapsed.TotalSeconds > 10) return false;
-                Motor.Quadro();
-                System.Threading.Thread.Sleep(10);
-            }
-            return true;
-        }
-
         string Saves(string pc) => Path.Combine(raiz, pc, "SavedGames");
-        string NaNuvem(string conta, string guid) => Path.Combine(raiz, "servidor", "s", "contas", conta, guid, "SavedGameA");
+        string NaNuvem(string conta, string guid) => Path.Combine(servidor.Pasta, "s", "contas", conta, guid, "SavedGameA");
 
         /// <summary>
         /// The game starting on one PC: its plug-in folder (nuvem.txt, and conta.txt when lines are
@@ -72,7 +38,7 @@ namespace JiMEHistorias.Testes
         void Pc(string pc, params string[] conta)
         {
             var plugin = Directory.CreateDirectory(Path.Combine(raiz, pc, "plugin")).FullName;
-            File.WriteAllText(Path.Combine(plugin, "nuvem.txt"), $"http://127.0.0.1:{porta}\nk1\n");
+            File.WriteAllText(Path.Combine(plugin, "nuvem.txt"), servidor.Url + "\n" + Servidor.Chave + "\n");
             if (conta.Length > 0) File.WriteAllLines(Path.Combine(plugin, "conta.txt"), conta);
             Ambiente.Iniciar(plugin);
             Ambiente.AplicarPatches();
@@ -84,7 +50,7 @@ namespace JiMEHistorias.Testes
         static void Sincronizar()
         {
             SavesNuvem.Sincronizar();
-            Assert.True(Esperar(() => !SavesNuvem.Sincronizando));
+            Assert.True(Esperar.Ate(() => !SavesNuvem.Sincronizando));
         }
 
         /// <summary>The game saving its loaded game to a slot; the log tells how the upload ended.</summary>
@@ -95,7 +61,7 @@ namespace JiMEHistorias.Testes
             jogo.Initialize(sg);
             jogo.CurrentSaveIndex = indice;
             jogo.StartCoroutine(jogo.CoroutineSave(true, false));
-            Assert.True(Esperar(() => Ambiente.Log.Tem(registro)), registro);
+            Assert.True(Esperar.Ate(() => Ambiente.Log.Tem(registro)), registro);
         }
 
         /// <summary>The save list opened, as the game does.</summary>
@@ -111,7 +77,7 @@ namespace JiMEHistorias.Testes
             lock (Ambiente.Log.Linhas) Ambiente.Log.Linhas.Clear();
             lista.DeleteSlot(lista.Slots[slot]);
             lista.OnDeleteConfirmed();
-            Assert.True(Esperar(() => Ambiente.Log.Tem("excluido na nuvem")));
+            Assert.True(Esperar.Ate(() => Ambiente.Log.Tem("excluido na nuvem")));
         }
 
         static SerializedGame Ler(SaveSlot slot) => IOUtility.ReadJsonFromFile<SerializedGame>(SaveLoadUtility.GetFilePath(slot.SlotIndex, false));

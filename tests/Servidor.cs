@@ -24,12 +24,11 @@ namespace JiMEHistorias.Testes
             string dll = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs", "ServidorNuvem", "bin", "Debug", "net10.0", "ServidorNuvem.dll");
             processo = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" \"{Pasta}\" {Porta}")
             { RedirectStandardOutput = true, UseShellExecute = false });
-            processo.OutputDataReceived += (s, e) => { };
+            // Pronto quando avisa que ouve: uma conexao durante o Start do HttpListener pode derruba-lo
+            var pronto = new System.Threading.ManualResetEventSlim();
+            processo.OutputDataReceived += (s, e) => { if (e.Data?.Contains("ouvindo") == true) pronto.Set(); };
             processo.BeginOutputReadLine();
-            // Pronto quando responde (403 sem a chave)
-            for (var ate = DateTime.Now.AddSeconds(15); DateTime.Now < ate; System.Threading.Thread.Sleep(100))
-                try { using (new TcpClient("127.0.0.1", Porta)) return; } catch (SocketException) { }
-            throw new TimeoutException("o servidor nao abriu a porta " + Porta);
+            if (!pronto.Wait(15000)) throw new TimeoutException("o servidor nao abriu a porta " + Porta);
         }
 
         public static int PortaLivre()
