@@ -37,6 +37,18 @@ namespace FFG.JIME.Actions
         {
             BeginDisplayMessage(null);
             PerformAction();
+            if (_popup != null && Active && !Finished) _popup.StartCoroutine(Retomar());
+        }
+
+        /// <summary>A message closed while its action still waits for an answer is shown again.</summary>
+        System.Collections.IEnumerator Retomar()
+        {
+            var popup = _popup;
+            while (Active && !Finished)
+            {
+                if (!popup.IsShowingMessage) PerformAction();
+                yield return null;
+            }
         }
 
         protected void BeginDisplayMessage(FsmGameObject source)

@@ -224,7 +224,6 @@ namespace FFG.JIME
         public SlidingElement Slider;
         public GameObject EffectsParent;
         public GameDifficulty Difficulty;
-        void OnClick() => GetComponentInParent<CampaignDifficultySelection>()?.Escolher(this);
     }
 
     public class CampaignDifficultySelection : MonoBehaviour
@@ -233,11 +232,6 @@ namespace FFG.JIME
         public UILabel LabelDifficulty, LabelDescription;
         public GameObject ButtonContinue;
         public GameDifficulty SelectedDifficulty;
-
-        internal void Escolher(DifficultyToggle t)
-        {
-            if (t == NormalDiff) SelectNormal(); else if (t == HardDiff) SelectHard(); else if (t == AdventureDiff) SelectAdventure();
-        }
 
         public void SelectNormal() => Selecionar(NormalDiff, GameDifficulty.Normal);
         public void SelectHard() => Selecionar(HardDiff, GameDifficulty.Hard);

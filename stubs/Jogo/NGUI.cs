@@ -264,6 +264,9 @@ public class UIPopupList : UIWidgetContainer
         }
     }
     public object data { get { int i = items.IndexOf(valor); return i >= 0 && i < itemData.Count ? itemData[i] : null; } }
+    /// <summary>Opens the list for the player to pick from.</summary>
+    public void Show() => Aberta = true;
+    public bool Aberta { get; private set; }
 }
 
 public abstract class UITweener : MonoBehaviour { public float duration = 1f; }
