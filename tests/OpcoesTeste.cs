@@ -2,6 +2,7 @@
 using System.Linq;
 using FFG.Common;
 using FFG.JIME;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -17,6 +18,9 @@ namespace JiMEHistorias.Testes
             var pagina = Conteudo.Opcoes();
             var grade = pagina.GetComponentInChildren<UIGrid>(true);
             var janela = grade.transform.parent;
+            var edicao = Traverse.Create(typeof(Plugin)).Field("oficial");
+            object oficial = edicao.GetValue();
+            edicao.SetValue(false);
             try
             {
                 pagina.Show();
@@ -59,6 +63,7 @@ namespace JiMEHistorias.Testes
                 PlayerPrefs.DeleteKey("PREF_JIME_NARRAR_JOGO");
                 GameData.Instance.Initialize(null);
                 LevelLoader.CurrentScene = Scene.TITLE_SCREEN;
+                edicao.SetValue(oficial);
             }
         }
     }
