@@ -28,11 +28,34 @@ public static partial class Conteudo
             if (go != null && go.transform.parent == null) Object.DestroyImmediate(go);
     }
 
-    static T Filho<T>(GameObject pai, string nome) where T : Component
+    /// <summary>A named child object under pai.</summary>
+    static GameObject No(GameObject pai, string nome)
     {
         var go = NGUITools.AddChild(pai);
         go.name = nome;
-        return go.AddComponent<T>();
+        return go;
+    }
+
+    static T Filho<T>(GameObject pai, string nome) where T : Component => No(pai, nome).AddComponent<T>();
+
+    /// <summary>Sets a screen's serialized private field, as the scene file does.</summary>
+    static void Campo(object alvo, string nome, object valor)
+        => alvo.GetType().GetField(nome, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(alvo, valor);
+
+    static NGUIAtlas atlasMain;
+    /// <summary>The game's main atlas asset, which every screen draws its sprites from.</summary>
+    static NGUIAtlas AtlasMain
+    {
+        get
+        {
+            if (atlasMain == null)
+            {
+                atlasMain = ScriptableObject.CreateInstance<NGUIAtlas>();
+                atlasMain.name = "Atlas_Main";
+                atlasMain.Sprites.AddRange(new[] { "Generic_Color", "Generic_Border_Glow", "Dialog_HeroMenu", "Button_MessageBox", "Button_Main", "Character Screen Arrow v2" });
+            }
+            return atlasMain;
+        }
     }
 
     /// <summary>The title screen, with the game's singletons and its interface.</summary>

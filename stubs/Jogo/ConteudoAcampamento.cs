@@ -10,27 +10,23 @@ public static partial class Conteudo
     /// <summary>The camp screen under UI_Game, with four hero cards; Titulo must have run.</summary>
     public static UIRestScene Acampamento()
     {
-        var atlas = ScriptableObject.CreateInstance<NGUIAtlas>();
-        atlas.name = "Atlas_Main";
-        atlas.Sprites.AddRange(new[] { "Generic_Color", "Generic_Border_Glow", "Dialog_HeroMenu", "Button_MessageBox", "Button_Main", "Character Screen Arrow v2" });
-
         var tela = Filho<UIRestScene>(Interface.gameObject, "Panel_RestScene");
         tela.gameObject.AddComponent<UIPanel>();
         tela.gameObject.layer = 5;
         Interface.PanelRestScene = tela;
 
-        var principal = NoDoAcampamento(tela.gameObject, "Panel_Main");
-        BotaoDoAcampamento(NoDoAcampamento(principal, "Table_Buttons"), "Button_SaveQuit", "UI_SAVE_QUIT", atlas);
-        BotaoDoAcampamento(principal.transform.Find("Table_Buttons").gameObject, "Button_Continue", "UI_CONTINUE", atlas);
-        BotaoDoAcampamento(NoDoAcampamento(principal, "Grid_Equipment"), "Button_Inventory", "UI_INVENTORY", atlas);
-        BotaoDoAcampamento(principal, "Button_Epilogue", "UI_EPILOGUE", atlas);
-        BotaoDoAcampamento(tela.gameObject, "Sprite_Options", "UI_OPTIONS", atlas);
+        var principal = No(tela.gameObject, "Panel_Main");
+        BotaoDoAcampamento(No(principal, "Table_Buttons"), "Button_SaveQuit", "UI_SAVE_QUIT");
+        BotaoDoAcampamento(principal.transform.Find("Table_Buttons").gameObject, "Button_Continue", "UI_CONTINUE");
+        BotaoDoAcampamento(No(principal, "Grid_Equipment"), "Button_Inventory", "UI_INVENTORY");
+        BotaoDoAcampamento(principal, "Button_Epilogue", "UI_EPILOGUE");
+        BotaoDoAcampamento(tela.gameObject, "Sprite_Options", "UI_OPTIONS");
 
         var historia = Filho<UILabel>(principal, "Label_Story");
         historia.trueTypeFont = new Font { name = "EBGaramond-Regular" };
 
-        var herois = NoDoAcampamento(tela.gameObject, "Panel_Heroes");
-        var grade = NoDoAcampamento(herois, "Grid_Heroes");
+        var herois = No(tela.gameObject, "Panel_Heroes");
+        var grade = No(herois, "Grid_Heroes");
         tela.HeroViews = new RestHeroView[4];
         for (int i = 0; i < 4; i++)
         {
@@ -45,26 +41,19 @@ public static partial class Conteudo
             tela.HeroViews[i] = v;
         }
 
-        var papeis = NoDoAcampamento(herois, "Panel_RoleSelection");
+        var papeis = No(herois, "Panel_RoleSelection");
         Filho<UILabel>(papeis, "Label_Title").gameObject.AddComponent<UILocalize>().key = "UI_SELECT_ROLE";
-        BotaoDoAcampamento(papeis, "Button_Back", "UI_BACK", atlas).SetAnchor(tela.transform);
-        BotaoDoAcampamento(papeis, "Button_Embark", "UI_EMBARK", atlas).SetAnchor(tela.transform);
+        BotaoDoAcampamento(papeis, "Button_Back", "UI_BACK").SetAnchor(tela.transform);
+        BotaoDoAcampamento(papeis, "Button_Embark", "UI_EMBARK").SetAnchor(tela.transform);
         papeis.SetActive(false);
         return tela;
     }
 
-    static GameObject NoDoAcampamento(GameObject pai, string nome)
-    {
-        var go = NGUITools.AddChild(pai);
-        go.name = nome;
-        return go;
-    }
-
     /// <summary>A menu button: its sprite from the atlas, a collider and a translated label.</summary>
-    static UISprite BotaoDoAcampamento(GameObject pai, string nome, string chave, INGUIAtlas atlas)
+    static UISprite BotaoDoAcampamento(GameObject pai, string nome, string chave)
     {
         var fundo = Filho<UISprite>(pai, nome);
-        fundo.atlas = atlas;
+        fundo.atlas = AtlasMain;
         fundo.spriteName = "Button_Main";
         fundo.width = 240; fundo.height = 64;
         fundo.gameObject.AddComponent<UIButton>();

@@ -131,8 +131,15 @@ public static partial class Conteudo
         return Database;
     }
 
-    /// <summary>A blank texture: missing art is a placeholder.</summary>
-    public static Texture2D Textura(string nome, int w, int h) => new Texture2D(w, h) { name = nome };
+    /// <summary>A blank texture of one colour: missing art is a placeholder.</summary>
+    public static Texture2D Textura(string nome, int w, int h, Color32 cor = default)
+    {
+        var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = nome };
+        var px = new Color32[w * h];
+        for (int i = 0; i < px.Length; i++) px[i] = cor;
+        t.SetPixels32(px);
+        return t;
+    }
 
     static PlayMakerFSM Maquina(GameObject go, params string[] estados)
     {
@@ -151,23 +158,23 @@ public static partial class Conteudo
         var adv = go.AddComponent<Adventure>();
         adv.Model = modelo;
         Maquina(go, "Start", "Setup", "Play");
-        var timer = NGUITools.AddChild(go); timer.name = "Dudes Timer";
+        var timer = No(go, "Dudes Timer");
         adv.Timers = new[] { Maquina(timer, "Wait") };
 
-        var mapa = NGUITools.AddChild(go); mapa.name = "Map";
+        var mapa = No(go, "Map");
         var mb = mapa.AddComponent<MapBuilder>();
-        var balde = NGUITools.AddChild(mapa); balde.name = "StandardTiles"; balde.tag = "StandardTiles";
+        var balde = No(mapa, "StandardTiles"); balde.tag = "StandardTiles";
         mb.StandardTiles = balde.AddComponent<TileBucket>();
         mb.StandardTiles.Tiles = pecas.Select(p => Peca(balde, p)).ToArray();
         mb.Sections = Enumerable.Range(0, 5).Select(i =>
         {
-            var s = NGUITools.AddChild(mapa); s.name = "Section_Builder_" + i;
+            var s = No(mapa, "Section_Builder_" + i);
             var sb = s.AddComponent<SectionBuilder>();
             sb.RequiredTiles = new[] { new SectionBuilder.ReservedTile { IsStandard = true, TileCode = pecas[i].name } };
             return sb;
         }).ToArray();
 
-        var custom = NGUITools.AddChild(go); custom.name = "CustomTiles";
+        var custom = No(go, "CustomTiles");
         adv.CustomTiles = custom.AddComponent<TileBucket>();
         var propria = ScriptableObject.CreateInstance<TileModel>();
         propria.name = "C1"; propria.HashId = 9001;
@@ -175,11 +182,11 @@ public static partial class Conteudo
 
         for (int i = 0; i < 5; i++)
         {
-            var t = NGUITools.AddChild(go); t.name = "Threat_" + (i + 1);
+            var t = No(go, "Threat_" + (i + 1));
             t.AddComponent<ThreatEvent>().Threshold = 10 * (i + 1);
             Maquina(t, "Wait", "Fire");
         }
-        var logica = NGUITools.AddChild(go); logica.name = "EnemyLogic";
+        var logica = No(go, "EnemyLogic");
         logica.AddComponent<EnemyLogic>();
         Maquina(logica, "Wait");
         return go;
@@ -187,7 +194,7 @@ public static partial class Conteudo
 
     static Tile Peca(GameObject pai, TileModel m)
     {
-        var go = NGUITools.AddChild(pai); go.name = m.name;
+        var go = No(pai, m.name);
         var t = go.AddComponent<Tile>();
         t.Model = m;
         return t;

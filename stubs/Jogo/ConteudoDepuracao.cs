@@ -20,11 +20,8 @@ public static partial class Conteudo
     /// <summary>A sprite of the game's main atlas under UI_Game.</summary>
     public static UISprite AtlasPrincipal()
     {
-        var atlas = ScriptableObject.CreateInstance<NGUIAtlas>();
-        atlas.name = "Atlas_Main";
-        atlas.Sprites.AddRange(new[] { "Generic_Color", "Generic_Border_Glow", "Dialog_HeroMenu", "Character Screen Arrow v2" });
         var s = Filho<UISprite>(Interface.gameObject, "Sprite_Fundo");
-        s.atlas = atlas;
+        s.atlas = AtlasMain;
         s.spriteName = "Generic_Color";
         return s;
     }

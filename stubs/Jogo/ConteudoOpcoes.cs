@@ -5,7 +5,6 @@
 // difficulty selection with its three cards (tween, slider, effects, click areas and renderers
 // with a quad mesh and a blank placeholder texture); DialogoInimigo builds the enemy info dialog
 // with its health bars. Every builder hangs its screen under the game's UI_Game.
-using System.Reflection;
 using FFG.JIME;
 using UnityEngine;
 
@@ -22,7 +21,7 @@ public static partial class Conteudo
         var grade = Filho<UIGrid>(janela.gameObject, "Grid_AllOptions");
         grade.transform.localPosition = new Vector3(0f, 120f, 0f);
 
-        var fonte = Paginas.Linha(grade, "Row_FontSize");
+        var fonte = No(grade.gameObject, "Row_FontSize");
         Paginas.Rotulo(fonte, "Label_Title", -250f, "UI_OPTIONS_FONT_SIZE");
         var popup = Filho<FFG_UIPopupList>(fonte, "Popup_FontSize");
         popup.transform.localPosition = new Vector3(150f, 0f, 0f);
@@ -35,21 +34,21 @@ public static partial class Conteudo
         var valor = Filho<UILabel>(popup.gameObject, "Label_Value");
         valor.width = 200; valor.height = 40; valor.text = popup.value;
 
-        var voz = Paginas.Linha(grade, "Row_Voiceover");
+        var voz = No(grade.gameObject, "Row_Voiceover");
         Paginas.Rotulo(voz, "Label_Title", -250f, "UI_OPTIONS_VOICEOVER");
         var toggleVoz = Paginas.Interruptor(voz, "Toggle_Voiceover", 150f);
 
-        var tabuleiro = Paginas.Linha(grade, "Row_Board");
+        var tabuleiro = No(grade.gameObject, "Row_Board");
         Paginas.Rotulo(tabuleiro, "Label_ClassicBattleboard", -300f, "UI_OPTIONS_CLASSIC_BATTLEBOARD");
         var classico = Paginas.Interruptor(tabuleiro, "Toggle_ClassicBattleboard", -80f);
         Paginas.Rotulo(tabuleiro, "Label_Hints", 120f, "UI_OPTIONS_HINTS");
         Paginas.Interruptor(tabuleiro, "Toggle_Hints", 330f);
 
-        Paginas.Campo(pagina, "GridAllOptions", grade);
-        Paginas.Campo(pagina, "PopupFontSize", popup);
-        Paginas.Campo(pagina, "LabelSelectedFontSize", valor);
-        Paginas.Campo(pagina, "ToggleVoiceover", toggleVoz);
-        Paginas.Campo(pagina, "ToggleClassicBattleboard", classico);
+        Campo(pagina, "GridAllOptions", grade);
+        Campo(pagina, "PopupFontSize", popup);
+        Campo(pagina, "LabelSelectedFontSize", valor);
+        Campo(pagina, "ToggleVoiceover", toggleVoz);
+        Campo(pagina, "ToggleClassicBattleboard", classico);
         painel.gameObject.SetActive(false);
         return pagina;
     }
@@ -60,8 +59,7 @@ public static partial class Conteudo
     {
         var painel = Filho<UIPanel>(Interface.gameObject, "Panel_DifficultySelection");
         var tela = painel.gameObject.AddComponent<CampaignDifficultySelection>();
-        var cards = NGUITools.AddChild(painel.gameObject);
-        cards.name = "Cards";
+        var cards = No(painel.gameObject, "Cards");
         tela.NormalDiff = Paginas.Card(tela, cards, "NormalDiff", GameDifficulty.Normal, -200f, new Color32(50, 90, 60, 255), "SelectNormal");
         tela.HardDiff = Paginas.Card(tela, cards, "HardDiff", GameDifficulty.Hard, 200f, new Color32(170, 30, 30, 255), "SelectHard", "FlameSword", "FlameWhip");
         tela.AdventureDiff = Paginas.Card(tela, cards, "AdventureDiff", GameDifficulty.Adventure, 0f, new Color32(50, 60, 100, 255), "SelectAdventure");
@@ -94,24 +92,13 @@ public static partial class Conteudo
             b.SpriteSkullIcon = Filho<UISprite>(b.gameObject, "Sprite_Skull");
             b.GridTicks = Filho<UIGrid>(b.gameObject, "Grid_Ticks");
         }
-        Paginas.Campo(dialogo, "_healthBars", lista);
+        Campo(dialogo, "_healthBars", lista);
         return dialogo;
     }
 
     /// <summary>The pieces these screens are made of.</summary>
     static class Paginas
     {
-        /// <summary>Sets a screen's serialized private field, as the scene file does.</summary>
-        internal static void Campo(object alvo, string nome, object valor)
-            => alvo.GetType().GetField(nome, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(alvo, valor);
-
-        internal static GameObject Linha(UIGrid grade, string nome)
-        {
-            var go = NGUITools.AddChild(grade.gameObject);
-            go.name = nome;
-            return go;
-        }
-
         internal static UILabel Rotulo(GameObject linha, string nome, float x, string chave)
         {
             var l = Filho<UILabel>(linha, nome);
@@ -131,22 +118,10 @@ public static partial class Conteudo
             return t;
         }
 
-        /// <summary>A blank placeholder texture of one colour.</summary>
-        internal static Texture2D Lisa(string nome, int w, int h, Color32 cor)
-        {
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false) { name = nome };
-            var px = new Color32[w * h];
-            for (int i = 0; i < px.Length; i++) px[i] = cor;
-            t.SetPixels32(px);
-            t.Apply();
-            return t;
-        }
-
         /// <summary>A renderer drawing a texture on a unit quad, as the card's art planes do.</summary>
         internal static MeshRenderer Plano(GameObject pai, string nome, Texture2D tex)
         {
-            var go = NGUITools.AddChild(pai);
-            go.name = nome;
+            var go = No(pai, nome);
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh
             {
                 name = "Quad",
@@ -163,8 +138,7 @@ public static partial class Conteudo
         internal static DifficultyToggle Card(CampaignDifficultySelection tela, GameObject pai, string nome,
             GameDifficulty dificuldade, float x, Color32 cor, string selecionar, params string[] chamas)
         {
-            var go = NGUITools.AddChild(pai);
-            go.name = nome;
+            var go = No(pai, nome);
             go.transform.localPosition = new Vector3(x, 0f, 0f);
             var card = go.AddComponent<DifficultyToggle>();
             card.Difficulty = dificuldade;
@@ -178,17 +152,16 @@ public static partial class Conteudo
             go.AddComponent<UIButton>().onClick.Add(new EventDelegate(tela, selecionar));
 
             string arte = nome.Replace("Diff", "").ToLowerInvariant();
-            Plano(go, "BG", Lisa("card_" + arte, 64, 80, cor)).transform.localScale = new Vector3(300f, 375f, 1f);
-            Plano(go, "Glow", Lisa("glow_" + arte, 16, 16, new Color32(255, 200, 120, 160))).transform.localScale = new Vector3(320f, 400f, 1f);
+            Plano(go, "BG", Textura("card_" + arte, 64, 80, cor)).transform.localScale = new Vector3(300f, 375f, 1f);
+            Plano(go, "Glow", Textura("glow_" + arte, 16, 16, new Color32(255, 200, 120, 160))).transform.localScale = new Vector3(320f, 400f, 1f);
             var rotulo = Filho<UILabel>(go, "Label_Name");
             rotulo.gameObject.AddComponent<UILocalize>().key = "UI_DIFFICULTY_" + dificuldade.ToString().ToUpperInvariant();
             rotulo.transform.localPosition = new Vector3(0f, -180f, 0f);
             NGUITools.AddWidgetCollider(rotulo.gameObject);
             rotulo.gameObject.AddComponent<UIEventTrigger>().onClick.Add(new EventDelegate(tela, selecionar));
 
-            card.EffectsParent = NGUITools.AddChild(go);
-            card.EffectsParent.name = "Effects";
-            foreach (var chama in chamas) Plano(card.EffectsParent, chama, Lisa(chama.ToLowerInvariant(), 16, 32, new Color32(255, 140, 40, 255)));
+            card.EffectsParent = No(go, "Effects");
+            foreach (var chama in chamas) Plano(card.EffectsParent, chama, Textura(chama.ToLowerInvariant(), 16, 32, new Color32(255, 140, 40, 255)));
             card.EffectsParent.SetActive(false);
             go.SetActive(false);
             return card;

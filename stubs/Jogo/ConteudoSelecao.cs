@@ -30,21 +30,13 @@ public static partial class Conteudo
                 slot.Controller = selecao;
                 slots.Add(slot);
             }
-            typeof(HeroSelectController).GetField("HeroSelectionSlots", System.Reflection.BindingFlags.Instance
-                | System.Reflection.BindingFlags.NonPublic).SetValue(selecao, slots);
+            Campo(selecao, "HeroSelectionSlots", slots);
         }
 
         bool temAtlas = false;
         foreach (var s in ui.GetComponentsInChildren<UISprite>(true))
-            if ((s.atlas as Object)?.name == "Atlas_Main") temAtlas = true;
-        if (!temAtlas)
-        {
-            var atlas = ScriptableObject.CreateInstance<NGUIAtlas>();
-            atlas.name = "Atlas_Main";
-            atlas.Sprites.AddRange(new[] { "Generic_Color", "Button_Background" });
-            var fundo = Filho<UISprite>(titulo, "Sprite_Background");
-            fundo.atlas = atlas; fundo.spriteName = "Button_Background";
-        }
+            if (s.atlas == (INGUIAtlas)AtlasMain) temAtlas = true;
+        if (!temAtlas) AtlasPrincipal();
 
         if (Interface.TextureLoadingScreen == null)
         {
