@@ -70,12 +70,12 @@ namespace JiMEHistorias.Testes
     public static class Esperar
     {
         /// <summary>Runs frames (with a little real time for background work) until the condition holds.</summary>
-        public static bool Ate(Func<bool> condicao, double segundosReais = 10)
+        public static bool Ate(Func<bool> condicao, double segundosReais = 10, float quadro = 1f / 60f)
         {
             for (var ate = DateTime.Now.AddSeconds(segundosReais); DateTime.Now < ate; System.Threading.Thread.Sleep(5))
             {
                 if (condicao()) return true;
-                UnityEngine.Motor.Quadro();
+                UnityEngine.Motor.Quadro(quadro);
             }
             return condicao();
         }

@@ -3,10 +3,8 @@
 // loaded through the loader stand-in, its patches applied, and Nuvem and Narracao started as
 // Plugin.Awake starts them past the check. Local audio is a short WAV made in code.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using FFG.JIME;
 using FFG.JIME.Actions;
 using FFG.Common;
@@ -71,14 +69,17 @@ namespace JiMEHistorias.Testes
         }
 
         /// <summary>Frames until the condition holds, bounded in real time (downloads run on real threads).</summary>
-        static bool Ate(Func<bool> condicao, double segundos = 20)
+        static bool Ate(Func<bool> condicao, double segundos = 20) => Esperar.Ate(condicao, segundos, 0.05f);
+
+        /// <summary>A game of the mod's campaign loaded in that save slot, narrated once per game.</summary>
+        static GameData PartidaDoMod(int indice)
         {
-            for (var w = Stopwatch.StartNew(); !condicao(); Thread.Sleep(2))
-            {
-                if (w.Elapsed.TotalSeconds > segundos) return false;
-                Motor.Quadro(0.05f);
-            }
-            return true;
+            SaveLoadUtility.Pasta = Ambiente.PastaNova();
+            var dados = GameData.Instance;
+            dados.CurrentSaveIndex = indice;
+            dados.Initialize(new SerializedGame { CampaignId = 900 });
+            Narracao.DefinirVezes(Narracao.VezesUma);
+            return dados;
         }
 
         static string Tocando => AudioController.Instance.Tocando.TryGetValue("Narration", out var c) ? c?.name : null;
@@ -110,13 +111,9 @@ namespace JiMEHistorias.Testes
         public void MensagemNarraParaAoFecharEUmaVezPorPartida()
         {
             Iniciar();
-            SaveLoadUtility.Pasta = Ambiente.PastaNova();
-            var dados = GameData.Instance;
-            dados.CurrentSaveIndex = 1;
-            dados.Initialize(new SerializedGame { CampaignId = 900 });
+            var dados = PartidaDoMod(1);
             plugin.StartCoroutine(dados.CoroutineSave(false, false));
             Motor.Rodar(0.1f);
-            Narracao.DefinirVezes(Narracao.VezesUma);
 
             Assert.True(Mostrar("TESTE_MSG"));
             Assert.Equal("SdA_Msg_TESTE_MSG", Tocando);
@@ -191,11 +188,7 @@ namespace JiMEHistorias.Testes
         public void PartidaNovaPassaSuaListaAoGuid()
         {
             Iniciar();
-            SaveLoadUtility.Pasta = Ambiente.PastaNova();
-            var dados = GameData.Instance;
-            dados.CurrentSaveIndex = 2;
-            dados.Initialize(new SerializedGame { CampaignId = 900 });
-            Narracao.DefinirVezes(Narracao.VezesUma);
+            var dados = PartidaDoMod(2);
             Assert.True(Mostrar("TESTE_MSG"));
             string slot = Path.Combine(pasta, "narrados", "slot2.txt");
             Assert.True(File.Exists(slot));
