@@ -21,7 +21,6 @@ namespace JiMEHistorias.Testes
         public void Dispose()
         {
             Esperar.Ate(() => !SavesNuvem.Sincronizando);
-            Nuvem.Url = Nuvem.Chave = null;
             SavesNuvem.Usuario = SavesNuvem.Token = null;
             SaveLoadUtility.Pasta = null;
             servidor.Dispose();
