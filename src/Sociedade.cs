@@ -183,6 +183,12 @@ namespace JiMEHistorias
             {
                 Dificil.Orcamento[pref] = pin;
             }
+            // Pairs each fixed-size rider spawn key with the size its builder writes; PatchReforco
+            // adds one in the hard modes.
+            foreach (var (pref, tamanho) in new[] { ("SDA1_AMEACA_4", 1), ("SDA2_AMEACA_4", 1), ("SDA_CAVALEIRO_DESCOBERTO", 1), ("SDA_PEGADAS_CAVALEIRO", 1), ("SDA_BALSA_CAVALEIROS", 2), ("SDA3_NOITE_CAVALEIROS", 3), ("SDA_EV_CAVALO_INIMIGO", 1) })
+            {
+                Dificil.Reforco[pref] = tamanho;
+            }
             Base.VariavelGlobalInt(PoneiBillVar, 0);
             Base.VariavelGlobalInt(GandalfTraicao, 0);
             Base.VariavelGlobalBool(Venceu, false);

@@ -166,6 +166,18 @@ namespace JiMEHistorias.Testes
             Assert.Equal(10, reforco.AdditionalPoints.Value);
             Assert.True(reforco.RandomBonuses.Value);
             Assert.False(reforco.IgnoreCost.Value);
+
+            // The chapter's rider: its written size, one more in the hard modes
+            var cavaleiros = new List<int>();
+            foreach (int dificuldade in new[] { 2, 3 })   // modes 0 and 3
+            {
+                Jogo(dificuldade, 1);
+                var cavaleiro = Instancia("SdA1").GetComponentsInChildren<PlayMakerFSM>(true).SelectMany(m => m.Fsm.States)
+                    .SelectMany(s => s.Actions).OfType<SpawnEnemyGroup>().Single(a => a.Message.Key == "SDA1_AMEACA_4");
+                cavaleiro.OnEnter();
+                cavaleiros.Add(cavaleiro.GroupSize.Value);
+            }
+            Assert.Equal(new[] { 1, 2 }, cavaleiros);
         }
 
         [Fact]
