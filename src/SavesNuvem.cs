@@ -353,6 +353,8 @@ namespace JiMEHistorias
                         // Sem marca, o save e desta conta
                         if (!marcas.TryGetValue(slotGUID, out Marca dona)) marcas[slotGUID] = dona = new Marca { Conta = Usuario };
                         if (dona.Conta != Usuario) return;     // save de outra conta
+                        // Marked before the upload, so one that fails is sent by the next sync.
+                        GravarMarcas(marcas);
                         Enviar(slotGUID, saveIndex);
                         dona.Sinc = Ts(Path.Combine(Dir(saveIndex), "SavedGameA"));
                         GravarMarcas(marcas);

@@ -140,6 +140,13 @@ namespace JiMEHistorias.Testes
             Pc("pc", "ana", "tokVencido");
             Sincronizar();
             Assert.True(Ambiente.Log.Tem("a sessao desta conta expirou"));
+
+            // Salvo com a sessao vencida: sobe na sincronizacao seguinte, com o token bom
+            var jogo = new SerializedGame();
+            Salvar(0, jogo, "falha ao enviar");
+            Pc("pc", "ana", "tokA");
+            Sincronizar();
+            Assert.True(File.Exists(NaNuvem("ana", jogo.SlotGUID)));
         }
 
         [Fact]
