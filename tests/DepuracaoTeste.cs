@@ -55,6 +55,14 @@ namespace JiMEHistorias.Testes
             INGUIAtlas atlas = Conteudo.Interface.GetComponentInChildren<UISprite>(true).atlas;
             Assert.Equal(atlas.GetListOfSprites().ToArray(), File.ReadAllLines(Path.Combine(pasta, "sprites.txt")));
             Assert.Null(Fila(pasta));
+
+            // O menu de cenario vai da campanha 1 aos herois
+            Conteudo.Banco();
+            GameSetupController setup = Conteudo.SelecaoHerois();
+            Comandos(pasta, "herois 1\n");
+            Motor.Rodar(10.6f);
+            Assert.Equal(1, setup.DataModel.CampaignId);
+            Assert.Equal("herois", setup.Etapa);
         }
 
         [Fact]

@@ -41,6 +41,8 @@ namespace JiMEHistorias.Testes
             tela.StartCoroutine(tela.CoroutineShow());
             var card = tela.HardDiff.transform.parent.Find("InfernalDiff").GetComponent<DifficultyToggle>();
             Assert.True(Motor.RodarAte(() => card.gameObject.activeSelf, 2f));
+            Motor.Rodar(1f);
+            Assert.Equal(new[] { -400f, 0f, 400f }, new[] { tela.NormalDiff, tela.HardDiff, card }.Select(c => c.transform.localPosition.x));
             Assert.EndsWith("_dourado", tela.HardDiff.transform.Find("BG").GetComponent<Renderer>().sharedMaterial.mainTexture.name);
             Assert.False(card.transform.Find("Effects/FlameSword").gameObject.activeSelf);
             try
@@ -145,12 +147,13 @@ namespace JiMEHistorias.Testes
                 Assert.Equal(inspiracoes, ExploreTile.Inspiracoes);
                 var ev = new[] { "NORMAL", "HARD", "ADVENTURE" }.Select(FsmEvent.GetFsmEvent).ToArray();
                 Assert.Equal("HARD", Maquina(new DifficultySwitch { Normal = ev[0], Hard = ev[1], Adventure = ev[2] }, "NORMAL", "HARD", "ADVENTURE").ActiveStateName);
-                var slot = new GameObject("Slot").AddComponent<SaveSlot>();
-                slot.LabelDifficulty = slot.gameObject.AddComponent<UILocalize>();
-                slot.LoadModel(GameData.Instance.SerializedGame);
-                Assert.Equal("UI_DIFFICULTY_INFERNAL", slot.LabelDifficulty.key);
+                SaveLoadUtility.Pasta = Ambiente.PastaNova();
+                IOUtility.WriteJsonToFile(SaveLoadUtility.GetFilePath(0, false), GameData.Instance.SerializedGame);
+                var pagina = new GameObject("SavedGames").AddComponent<SavedGameController>();
+                pagina.LoadPage();
+                Assert.Equal(Textos.Texto("UI_DIFFICULTY_INFERNAL"), pagina.Slots[0].LabelDifficulty.GetComponent<UILabel>().text);
             }
-            finally { GameData.Instance.Initialize(null); }
+            finally { GameData.Instance.Initialize(null); SaveLoadUtility.Pasta = null; }
         }
     }
 }

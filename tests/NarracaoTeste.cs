@@ -16,7 +16,7 @@ namespace JiMEHistorias.Testes
 {
     public class NarracaoTeste : IDisposable
     {
-        static readonly string[] NoServidor = { "SdA_Msg_N1", "SdA_Msg_N2", "SdA_Msg_TESTE_MSG", "SdA_Msg_OA_ADV_1_REST", "SdA_Msg_OA_CAM_1_CUTSCENE_PROLOGUE" };
+        static readonly string[] NoServidor = { "SdA_Msg_N1", "SdA_Msg_N2", "SdA_Msg_TESTE_MSG", "SdA_Msg_OA_ADV_1_REST", "SdA_Msg_OA_CAM_1_CUTSCENE_PROLOGUE", "SdA_Msg_OA_Base_ENEMY_ACT_1" };
 
         /// <summary>The server, once per run, serving a/ with the test Ogg under each name.</summary>
         static readonly Lazy<Servidor> servidor = new Lazy<Servidor>(() =>
@@ -136,8 +136,14 @@ namespace JiMEHistorias.Testes
             GameData.Instance.Initialize(save);
             LevelLoader.Instance.TitlescreenToRestScene(save, false);
             Assert.True(Ate(() => Nuvem.DoConjunto("cap:101").Contains("SdA_Msg_OA_ADV_1_REST") && Nuvem.AudioPronto("SdA_Msg_OA_ADV_1_REST") != null));
+
+            // No mapa: o inimigo que entra em jogo reserva as suas ativacoes sob "mapa"
+            LevelLoader.Instance.TitlescreenToGame(save, UserCollectionManager.GetAdventure(101, false), false);
+            GameController.Instance.CurrentAdventure = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Adventures_Runtime/Cam_1/1_Bandit Hunt")).GetComponent<Adventure>();
+            new SpawnEnemyGroup { GroupToSpawn = Conteudo.Basica.Enemies.Single(e => e.name == "2_Ruffian") }.OnEnter();
+            Assert.True(Ate(() => Nuvem.DoConjunto("mapa").Contains("SdA_Msg_OA_Base_ENEMY_ACT_1")));
             LevelLoader.Instance.GameToTitlescreen();
-            Assert.True(Ate(() => !Nuvem.DoConjunto("cap:101").Any()));
+            Assert.True(Ate(() => !Nuvem.DoConjunto("cap:101").Any() && !Nuvem.DoConjunto("mapa").Any()));
             Assert.Null(Nuvem.AudioPronto("SdA_Msg_OA_ADV_1_REST"));
             Assert.True(Ambiente.Log.Tem("[precarga] voltou ao menu"));
         }

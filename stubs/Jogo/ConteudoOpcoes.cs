@@ -63,7 +63,7 @@ public static partial class Conteudo
         tela.NormalDiff = Paginas.Card(tela, cards, "NormalDiff", GameDifficulty.Normal, -200f, new Color32(50, 90, 60, 255), "SelectNormal");
         tela.HardDiff = Paginas.Card(tela, cards, "HardDiff", GameDifficulty.Hard, 200f, new Color32(170, 30, 30, 255), "SelectHard", "FlameSword", "FlameWhip");
         tela.AdventureDiff = Paginas.Card(tela, cards, "AdventureDiff", GameDifficulty.Adventure, 0f, new Color32(50, 60, 100, 255), "SelectAdventure");
-        tela.AdventureDiff.transform.localPosition = new Vector3(0f, -400f, 0f);
+        tela.AdventureDiff.transform.localPosition = tela.AdventureDiff.GetComponent<TweenPosition>().to = new Vector3(0f, -400f, 0f);
         tela.LabelDifficulty = Filho<UILabel>(painel.gameObject, "Label_Difficulty");
         tela.LabelDescription = Filho<UILabel>(painel.gameObject, "Label_Description");
         var continuar = Filho<UIButton>(painel.gameObject, "ButtonContinue");

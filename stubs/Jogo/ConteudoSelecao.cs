@@ -1,6 +1,7 @@
 // Stand-in for the game itself: the host's side that adds to the title screen built by Titulo the
-// game setup with its campaign and hero selection (one slot per hero, each with its portrait and name), a
-// sprite of the game's main atlas and the loading screen's texture. Parts already there are kept.
+// game setup (driven by its menu transitioner) with its campaign and hero selection (one slot per
+// hero, each with its portrait and name), a sprite of the game's main atlas and the loading
+// screen's texture. Parts already there are kept.
 using System.Collections.Generic;
 using FFG.JIME;
 using UnityEngine;
@@ -14,6 +15,7 @@ public static partial class Conteudo
         var titulo = Interface.PanelTitlescreen;
         var setup = titulo.GetComponentInChildren<GameSetupController>(true)
             ?? Filho<GameSetupController>(titulo, "Panel_GameSetup");
+        (titulo.GetComponent<MenuTransitioner>() ?? titulo.AddComponent<MenuTransitioner>()).GameSetup = setup;
         if (setup.CampaignSelectController == null)
             setup.CampaignSelectController = Filho<CampaignSelectController>(setup.gameObject, "CampaignSelect");
         if (setup.HeroSelectController == null)

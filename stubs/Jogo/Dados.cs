@@ -20,7 +20,7 @@ namespace FFG.Common
         protected virtual void OnDestroy() { if (instancia == this) instancia = null; }
     }
 
-    public enum Scene { Unknown = -1, TITLE_SCREEN = 0, TITLESCREEN = 0, MainMenu = 0, LoadingNewScene = 1, ADVENTURE = 2, Game = 2, Battleboard = 3, REST_SCENE = 4 }
+    public enum Scene { Unknown = -1, TITLE_SCREEN = 0, TITLESCREEN = 0, MainMenu = 0, LoadingNewScene = 1, ADVENTURE = 2, Game = 2, Battleboard = 2, REST_SCENE = 4 }
 
     public class LevelLoader : SingletonBehaviour<LevelLoader>
     {

@@ -199,7 +199,9 @@ namespace FFG.JIME
         public IEnumerator CoroutineKnockingAnimation(bool instant)
         {
             gameObject.SetActive(true);
-            yield return SlideElement(Vector3.zero, 0.3f, instant, false);
+            var tw = GetComponent<TweenPosition>();
+            if (tw != null) transform.localPosition = tw.from;
+            yield return SlideElement(tw != null ? tw.to - tw.from : Vector3.zero, 0.3f, instant, false);
         }
         public IEnumerator CoroutineSlideOut(bool instant, bool deactivate)
             => SlideElement(new Vector3(0f, -400f, 0f), 0.4f, instant, deactivate);
@@ -315,6 +317,7 @@ namespace FFG.JIME
                 {
                     var s = NGUITools.AddChild(gameObject).AddComponent<SaveSlot>();
                     s.SlotIndex = i;
+                    s.LabelDifficulty = NGUITools.AddChild(s.gameObject).AddComponent<UILabel>().gameObject.AddComponent<UILocalize>();
                     s.LoadModel(IOUtility.ReadJsonFromFile<SerializedGame>(SaveLoadUtility.GetFilePath(i, false)));
                     Slots.Add(s);
                 }
