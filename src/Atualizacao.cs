@@ -167,7 +167,7 @@ namespace JiMEHistorias
                         }
                         if (nome == "textos_pt.txt") { if (Textos.Sha == hashDesejado) continue; }
                         else if (Sha(local) == hashDesejado || Sha(local + ".novo") == hashDesejado) continue;
-                        if (nome != "textos_pt.txt") estado = 1;
+                        if (nome != "textos_pt.txt" && estado != 2) estado = 1;
                         byte[] dados = Nuvem.Baixar("/m/" + nome);
                         if (Sha(dados) != hashDesejado)
                         {

@@ -272,7 +272,7 @@ namespace JiMEHistorias
                     if (bytes == null) continue;
                     // The 2x2 texture is a placeholder; LoadImage resizes it to the decoded image.
                     r.Original = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = r.Arquivo };
-                    ImageConversion.LoadImage(r.Original, bytes);
+                    if (!ImageConversion.LoadImage(r.Original, bytes)) { UnityEngine.Object.Destroy(r.Original); r.Original = null; continue; }
                     r.Original.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 }
                 catch (Exception e) { Plugin.Log.LogWarning($"Imagem {r.Arquivo}: {e.Message}"); }
@@ -307,7 +307,7 @@ namespace JiMEHistorias
                     byte[] bytes = Nuvem.Bytes(r.Arquivo);
                     if (bytes == null) return null;
                     r.Original = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = r.Arquivo };
-                    ImageConversion.LoadImage(r.Original, bytes);
+                    if (!ImageConversion.LoadImage(r.Original, bytes)) { UnityEngine.Object.Destroy(r.Original); r.Original = null; return null; }
                     r.Original.hideFlags = HideFlags.DontUnloadUnusedAsset;
                 }
                 var o = r.Original;

@@ -436,7 +436,8 @@ namespace JiMEHistorias
                 // The 2×2 size is a placeholder; LoadImage resizes the texture to the decoded
                 // image.
                 t = new Texture2D(2, 2, TextureFormat.RGBA32, false) { name = nome };
-                t.LoadImage(dados);
+                // Bytes that do not decode are not cached either.
+                if (!t.LoadImage(dados)) { UnityEngine.Object.Destroy(t); return null; }
                 t.hideFlags = HideFlags.DontUnloadUnusedAsset; // não é descarregada com os assets sem uso
                 texturas[nome] = t;
                 return t;
@@ -634,16 +635,17 @@ namespace JiMEHistorias
         {
             try
             {
-                // Uses the same RenderTexture copy as FaixaDourada, then writes the PNG and
-                // destroys the temporary texture; any failure is logged and counts as not saved.
+                // Uses the same RenderTexture copy as FaixaDourada, then destroys the temporary
+                // texture and writes the PNG; any failure is logged and counts as not saved.
                 var rt = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32);
                 Graphics.Blit(tex, rt);
                 var previo = RenderTexture.active; RenderTexture.active = rt;
                 var png = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false);
                 png.ReadPixels(new Rect(0, 0, tex.width, tex.height), 0, 0); png.Apply();
                 RenderTexture.active = previo; RenderTexture.ReleaseTemporary(rt);
-                System.IO.File.WriteAllBytes(arq, png.EncodeToPNG());
+                byte[] dados = png.EncodeToPNG();
                 UnityEngine.Object.Destroy(png);
+                System.IO.File.WriteAllBytes(arq, dados);
                 return true;
             }
             catch (Exception e) { Plugin.Log.LogWarning($"[infernal] nao exportou {arq}: {e.Message}"); return false; }

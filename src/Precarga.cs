@@ -163,7 +163,7 @@ namespace JiMEHistorias
                 if (capAtual >= 0 && EmAventura(cena))
                 {
                     // Troca registrada no meio de uma aventura: o que entra e so o capitulo seguinte.
-                    if (adv != capProximo) { capProximo = adv; MarcarCapitulo(adv, "proximo"); }
+                    if (adv != capProximo) { if (capProximo >= 0) Nuvem.Desmarcar("cap:" + capProximo, null); capProximo = adv; MarcarCapitulo(adv, "proximo"); }
                 }
                 else
                 {
@@ -179,6 +179,7 @@ namespace JiMEHistorias
                     // Clearing the seen marks lets the new chapter's map mark everything again
                     // under the "mapa" tag that was just released.
                     vistasNoMapa.Clear();
+                    if (capProximo >= 0 && capProximo != adv) Nuvem.Desmarcar("cap:" + capProximo, null);
                     capAtual = adv;
                     capProximo = -1;
                     MarcarCapitulo(adv, "atual");

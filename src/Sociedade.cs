@@ -1049,14 +1049,15 @@ namespace JiMEHistorias
         static GameObject MontarMargem(int n)
         {
             var go = Base.Molde(MoldeBusca, "FugaMargem" + n);
-            var r = new Roteiro(go.GetComponent<PlayMakerFSM>()).Int("Resultado", 0).Int("EP", 0).Int("LimiteBalsa", 0);
+            var r = new Roteiro(go.GetComponent<PlayMakerFSM>()).Int("Resultado", 0).Int("EP", 0).Int("LimiteBalsa", 0).Int("Achada", 0);
             r.Global("REVEALED", "Revelado").Global("SDA_DICA_BALSA", "Dica");
             r.E("Espera").Depois("Clique");
             r.E("Revelado", A.Msg("SDA_MARGEM_INICIO")).Depois("Processado");
             r.E("Processado", A.FimProcessamento()).Depois("Clique");
             // A ferry hint reveals and focuses this node only if it is the real bank. The other
-            // banks ignore the hint and keep waiting.
-            r.E("Dica", A.Comparar(BalsaReal, new[] { (n, "AQUI") })).Vai("AQUI", "DicaAqui").Depois("Clique");
+            // banks ignore the hint and keep waiting, and a bank whose ferry was found keeps
+            // waiting for the crossing.
+            r.E("Dica", A.Comparar("Achada", new[] { (1, "JA") }), A.Comparar(BalsaReal, new[] { (n, "AQUI") })).Vai("JA", "Clique2").Vai("AQUI", "DicaAqui").Depois("Clique");
             r.E("DicaAqui", A.RevelarNo(), A.Focar(go)).Depois("DicaAquiMsg");
             r.E("DicaAquiMsg", A.Msg("SDA_MARGEM_DICA")).Depois("Clique");
             r.E("Clique").Vai("NODE CLICKED", "Confirma");
@@ -1065,7 +1066,7 @@ namespace JiMEHistorias
             r.E("Vazia", A.Msg("SDA_MARGEM_VAZIA_" + n), A.Inimigo("SDA_MARGEM_VAZIA_INIMIGOS", rufiao, 1, null)).Depois("Fim");
             // Finding the ferry sets the final objective and spawns two riders, plus a spy on
             // hard. The node then waits for a second click to attempt the crossing.
-            r.E("Achou", A.Msg("SDA_BALSA_ACHOU"), A.Lore(1), A.Objetivo("SDA2_OBJ_FINAL")).Depois("Perseguicao");
+            r.E("Achou", A.DefInt("Achada", A.I(1)), A.Msg("SDA_BALSA_ACHOU"), A.Lore(1), A.Objetivo("SDA2_OBJ_FINAL")).Depois("Perseguicao");
             r.E("Perseguicao", A.Inimigo("SDA_BALSA_CAVALEIROS", cavaleiro, 2, null)).Depois("PerseguicaoDif");
             r.E("PerseguicaoDif", A.Dificuldade("NORMAL", "DIFICIL")).Vai("NORMAL", "Clique2").Vai("DIFICIL", "PerseguicaoEspiao");
             r.E("PerseguicaoEspiao", A.Inimigo("SDA_DIFICIL_ESPIAO_BALSA", rufiao, 1, null)).Depois("Clique2");

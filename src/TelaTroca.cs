@@ -141,7 +141,10 @@ namespace JiMEHistorias
                 // example, an icon named X yields "X_cinza", which matches on later calls and
                 // skips the GPU copy.
                 if (cinzaDoHeroi == null || cinzaDoHeroi.name != herdado.Model.Icon.Asset.name + "_cinza")
+                {
+                    if (cinzaDoHeroi != null) Object.Destroy(cinzaDoHeroi);
                     cinzaDoHeroi = Cinza(herdado.Model.Icon.Asset);
+                }
                 retrato.mainTexture = cinzaDoHeroi;
             }
 
@@ -668,7 +671,8 @@ namespace JiMEHistorias
             traducoesDesligadas.Clear();
             if (nomeCaido != null) nomeCaido.color = corNome;
             nomeCaido = null;
-            // The grey portrait cache is dropped, so the next swap makes a new one.
+            // The grey portrait cache is destroyed and dropped, so the next swap makes a new one.
+            if (cinzaDoHeroi != null) Object.Destroy(cinzaDoHeroi);
             cinzaDoHeroi = null;
             // The lock is released before ResetScene, and Pendente is already -1, so the rebuild
             // runs the postfix without reapplying anything.

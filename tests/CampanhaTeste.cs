@@ -250,6 +250,22 @@ namespace JiMEHistorias.Testes
         }
 
         [Fact]
+        public void BalsaAchadaIgnoraDica()
+        {
+            Preparar();
+            Jogo(2, 1);
+            var balsa = FsmVariables.GlobalVariables.FindFsmInt("Adventure/SdA/BalsaReal");
+            balsa.Value = 1;
+            var f = Rodar("FugaMargem1");
+            f.Event("NODE CLICKED");
+            Popup.Decidir(true);
+            Popup.Ok();
+            Assert.Equal("Clique2", f.ActiveStateName);
+            f.Event("SDA_DICA_BALSA");
+            Assert.Equal("Clique2", f.ActiveStateName);
+        }
+
+        [Fact]
         public void InimigoDisponivelVoltaAoOriginal()
         {
             Preparar();
