@@ -117,11 +117,11 @@ namespace JiMEHistorias
                         break;
                     case "ficha":
                         // Manda o clique ao primeiro roteiro cujo objeto tem o nome dado
-                        foreach (PlayMakerFSM por in UnityEngine.Object.FindObjectsOfType<PlayMakerFSM>())
-                            if (por.gameObject.name.Contains(cmd[1]))
+                        foreach (PlayMakerFSM roteiro in UnityEngine.Object.FindObjectsOfType<PlayMakerFSM>())
+                            if (roteiro.gameObject.name.Contains(cmd[1]))
                             {
-                                por.SendEvent("NODE CLICKED");
-                                Plugin.Log.LogInfo("[depuracao] ficha acionada: " + por.gameObject.name);
+                                roteiro.SendEvent("NODE CLICKED");
+                                Plugin.Log.LogInfo("[depuracao] ficha acionada: " + roteiro.gameObject.name);
                                 break;
                             }
                         break;
@@ -272,7 +272,7 @@ namespace JiMEHistorias
             }
         }
 
-        private static System.Collections.IEnumerator Depois(float s, System.Action a)
+        private static System.Collections.IEnumerator Depois(float s, Action a)
         {
             // Real-time waiting keeps the delay from stalling if the time scale is zero.
             yield return new WaitForSecondsRealtime(s);

@@ -140,9 +140,9 @@ namespace JiMEHistorias
 
                 // If the popup sits at Controle/Popup under the font row, Caminho returns
                 // "Controle/Popup", and Achar finds the same path inside the clone.
-                string popup = Caminho(linhaFonte, fonte.transform);
-                string valor = Caminho(linhaFonte, rotuloFonte.transform);
-                if (popup == null || valor == null)
+                string caminhoPopup = Caminho(linhaFonte, fonte.transform);
+                string caminhoValor = Caminho(linhaFonte, rotuloFonte.transform);
+                if (caminhoPopup == null || caminhoValor == null)
                 {
                     return false;
                 }
@@ -156,8 +156,8 @@ namespace JiMEHistorias
                     UnityEngine.Object.Destroy(texto);
                 }
 
-                FFG_UIPopupList popupNovo = Achar(linha, popup)?.GetComponent<FFG_UIPopupList>();
-                UILabel rotuloValor = Achar(linha, valor)?.GetComponent<UILabel>();
+                FFG_UIPopupList popupNovo = Achar(linha, caminhoPopup)?.GetComponent<FFG_UIPopupList>();
+                UILabel rotuloValor = Achar(linha, caminhoValor)?.GetComponent<UILabel>();
                 // A copy that lacks either control is destroyed, so no unusable half-built row
                 // stays in the grid.
                 if (popupNovo == null || rotuloValor == null)
@@ -200,11 +200,11 @@ namespace JiMEHistorias
                 // Narracao.DefinirVezes and copies the display text into the value label.
                 popupNovo.onChange.Add(new EventDelegate(() =>
                 {
-                    if (!atualizando && popupNovo.data as string is string edicao)
+                    if (!atualizando && popupNovo.data is string escolha)
                     {
-                        Narracao.DefinirVezes(edicao);
+                        Narracao.DefinirVezes(escolha);
                         rotuloValor.text = popupNovo.value;
-                        Plugin.Log.LogInfo("[opcoes] narracao: " + edicao);
+                        Plugin.Log.LogInfo("[opcoes] narracao: " + escolha);
                     }
                 }));
 
@@ -264,13 +264,13 @@ namespace JiMEHistorias
 
             // With Narracao.UmaVez true, index 1 is used, so the popup and the label show the
             // narrate-once text.
-            string edicaoAtual = seletor.Popup.items[Narracao.UmaVez ? 1 : 0];
+            string textoAtual = seletor.Popup.items[Narracao.UmaVez ? 1 : 0];
             atualizando = true;
             // The finally block clears the flag even if setting the value throws, so later user
             // choices are not ignored.
-            try { seletor.Popup.value = edicaoAtual; }
+            try { seletor.Popup.value = textoAtual; }
             finally { atualizando = false; }
-            seletor.Valor.text = edicaoAtual;
+            seletor.Valor.text = textoAtual;
 
             // The row is activated on every opening, so it shows even when it was copied from an
             // inactive font row.

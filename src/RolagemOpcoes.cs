@@ -227,7 +227,7 @@ namespace JiMEHistorias
             if (barra != null)
             {
                 // A barra acompanha a borda direita do recorte, na altura dele
-                Transform trilho = ((Component)barra).transform.parent;
+                Transform trilho = barra.transform.parent;
                 // Corners 2 and 3 are the clip's top-right and bottom-right, converted into the
                 // bar parent's space.
                 Vector3[] moldura = vista.panel.worldCorners;
