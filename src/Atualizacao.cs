@@ -75,19 +75,18 @@ namespace JiMEHistorias
                 }
                 dispensado = true;
                 Plugin.Log.LogInfo("[atualizacao] mostrando aviso de reinicio na janela " + popup.name);
-                MessagePopup j = popup;
                 GameObject fundo = null;
-                j.ShowConfirmCancelMessage(
+                popup.ShowConfirmCancelMessage(
                     new LocalizationPacket(Plugin.Oficial ? "SDA_ATUALIZADA_OFICIAL" : "SDA_ATUALIZADA"),
                     new LocalizationPacket("UI_REINICIAR"),
                     new LocalizationPacket("UI_DEPOIS"),
                     default(PopupOptions),
-                    (MessagePopup.DecisionDelegate)(ok =>
+                    ok =>
                     {
-                        Clarear(fundo, j);
-                        j.Close(true, () => { if (ok) Reiniciar(); });
-                    }));
-                fundo = Escurecer(j);
+                        Clarear(fundo, popup);
+                        popup.Close(true, () => { if (ok) Reiniciar(); });
+                    });
+                fundo = Escurecer(popup);
             }
         }
 

@@ -375,9 +375,9 @@ namespace JiMEHistorias
             {
                 if (!AventurasDoMod.Contains(adventureId)) return;
                 // Private pool read by reflection and emptied in place.
-                var cidade = Traverse.Create(__instance).Field("_randomItemEncounterPool")
+                var candidatas = Traverse.Create(__instance).Field("_randomItemEncounterPool")
                     .GetValue<List<EncounterModel>>();
-                if (cidade == null || cidade.Count == 0) return;
+                if (candidatas == null || candidatas.Count == 0) return;
 
                 // Two is used when the player count cannot be read. With a minimum of 3, two
                 // players clear the pool and four keep it.
@@ -389,8 +389,8 @@ namespace JiMEHistorias
                     Plugin.Log.LogInfo($"[mapa] ficha de busca de item mantida ({heroisDoJogador} heróis)");
                     return;
                 }
-                Plugin.Log.LogInfo($"[mapa] busca de item do app removida ({cidade.Count} candidatas)");
-                cidade.Clear();
+                Plugin.Log.LogInfo($"[mapa] busca de item do app removida ({candidatas.Count} candidatas)");
+                candidatas.Clear();
             }
         }
 
@@ -468,10 +468,10 @@ namespace JiMEHistorias
         {
             static void Postfix()
             {
-                var ouro = Traverse.Create(typeof(UserCollectionManager))
+                var possuidos = Traverse.Create(typeof(UserCollectionManager))
                     .Field("s_ownedEncounters").GetValue<Dictionary<int, EncounterModel>>();
                 // Reapplied after every collection load so mod encounters always count as owned.
-                foreach (var e in Encontros) ouro[e.Id] = e;
+                foreach (var e in Encontros) possuidos[e.Id] = e;
             }
         }
 
@@ -496,7 +496,7 @@ namespace JiMEHistorias
                     new[] { typeof(string), typeof(Type) });
             // Both Resources.Load and the ResourcesAPI backend are patched, sharing the same
             // handler.
-            static bool Prefix(object[] __args, ref UnityEngine.Object __result) => Base.Carregar(__args, ref __result);
+            static bool Prefix(object[] __args, ref UnityEngine.Object __result) => Carregar(__args, ref __result);
         }
 
         [HarmonyPatch]
@@ -505,7 +505,7 @@ namespace JiMEHistorias
             static MethodBase TargetMethod() =>
                 AccessTools.Method(typeof(ResourcesAPI), nameof(Resources.Load),
                     new[] { typeof(string), typeof(Type) });
-            static bool Prefix(object[] __args, ref UnityEngine.Object __result) => Base.Carregar(__args, ref __result);
+            static bool Prefix(object[] __args, ref UnityEngine.Object __result) => Carregar(__args, ref __result);
         }
 
         [HarmonyPatch(typeof(MapRoomVisuals), "GetMapLocation")]

@@ -257,10 +257,9 @@ namespace JiMEHistorias
                 GravarMarcas(marcas);
             }
 
-            var listaV = Nuvem.Texto("/s");
+            var resposta = Nuvem.Texto("/s");
             // If the listing has no "remover" array the group is empty and the set is empty.
-            var remover = new HashSet<string>(Regex.Matches(Regex.Match(listaV, "\"remover\"\\s*:\\s*\\[([^\\]]*)\\]").Groups[1].Value, "\"([0-9a-f]{32})\"").Cast<Match>().Select(m => m.Groups[1].Value));
-            var resposta = listaV;
+            var remover = new HashSet<string>(Regex.Matches(Regex.Match(resposta, "\"remover\"\\s*:\\s*\\[([^\\]]*)\\]").Groups[1].Value, "\"([0-9a-f]{32})\"").Cast<Match>().Select(m => m.Groups[1].Value));
             var remotos = new Dictionary<string, (long ts, string[] arquivos)>();
             // Entries must be "guid": {"ts": n, "arquivos": [...]} in that order. Any other shape
             // is ignored and the save is treated as missing in the cloud.
