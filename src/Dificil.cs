@@ -76,7 +76,7 @@ namespace JiMEHistorias
                 // With no game loaded the mode counts as normal.
                 if (g == null) return 1;
                 // The raw value 3 is checked before the cast and maps to the climax mode.
-                if (g.CampaignDifficulty == 3) return 3;
+                if (g.CampaignDifficulty == (int)Infernal.Valor) return 3;
                 GameDifficulty d = (GameDifficulty)g.CampaignDifficulty;
                 if (d == GameDifficulty.Hard) return 2;
                 if (d == GameDifficulty.Adventure) return 0;
@@ -192,7 +192,7 @@ namespace JiMEHistorias
             get { try { return GameData.Instance.PlayerCount; } catch { return 1; } }
         }
 
-        private static void AplicarOrcamento(FFG.JIME.Actions.SpawnEnemyGroup a, int porJogador)
+        private static void AplicarOrcamento(SpawnEnemyGroup a, int porJogador)
         {
             EnemyModel modelo = a.GroupToSpawn;
             if (modelo == null) return;
@@ -212,12 +212,12 @@ namespace JiMEHistorias
             // Whatever the chosen size's cost doesn't use goes to bonuses. If there is no cost
             // entry for one unit, the cost counts as 0 and the whole budget is left over.
             int sobra = System.Math.Max(0, orcamento - Custo(modelo, quantos));
-            a.SpecifySize = new HutongGames.PlayMaker.FsmBool { Value = true };
-            a.GroupSize = new HutongGames.PlayMaker.FsmInt { Value = quantos };
-            a.IgnoreCost = new HutongGames.PlayMaker.FsmBool { Value = false };
+            a.SpecifySize = new FsmBool { Value = true };
+            a.GroupSize = new FsmInt { Value = quantos };
+            a.IgnoreCost = new FsmBool { Value = false };
             // Passes the whole budget through: the group's cost plus what is left over.
-            a.AdditionalPoints = new HutongGames.PlayMaker.FsmInt { Value = Custo(modelo, quantos) + sobra };
-            a.RandomBonuses = new HutongGames.PlayMaker.FsmBool { Value = sobra > 0 };
+            a.AdditionalPoints = new FsmInt { Value = Custo(modelo, quantos) + sobra };
+            a.RandomBonuses = new FsmBool { Value = sobra > 0 };
             Plugin.Log.LogInfo($"[inimigos] {a.Message?.Key}: {orcamento} pontos -> {modelo.name} x{quantos}, {sobra} para bonus");
         }
 

@@ -81,7 +81,7 @@ namespace JiMEHistorias
                     new LocalizationPacket(msg),
                     default(PopupOptions),
                     new[] { continuar }, vazio,
-                    (MessagePopup.ChoiceSelectedDelegate)(item => { Atualizacao.Clarear(fundo, popup); popup.Close(); }), null);
+                    item => { Atualizacao.Clarear(fundo, popup); popup.Close(); }, null);
                 fundo = Atualizacao.Escurecer(popup);
                 Plugin.Log.LogInfo($"[indisponivel] {newHero.Model.name} bloqueado nesta campanha");
 
@@ -116,19 +116,19 @@ namespace JiMEHistorias
             var pai = slot.HeroPortrait;
             var go = NGUITools.AddChild(pai.gameObject);
             go.name = "SdA_Indisponivel";
-            var per = go.AddComponent<UISprite>();
-            per.atlas = SingletonBehaviour<UI_Game>.Instance.GetComponentsInChildren<UISprite>(true)
+            var faixa = go.AddComponent<UISprite>();
+            faixa.atlas = SingletonBehaviour<UI_Game>.Instance.GetComponentsInChildren<UISprite>(true)
                 .Select(s => s.atlas).First(a => a != null && (
                     (a as UnityEngine.Object)?.name == "Atlas_Main"));
-            per.spriteName = "Generic_Color";
-            per.type = UIBasicSprite.Type.Simple;
-            per.width = pai.width;
+            faixa.spriteName = "Generic_Color";
+            faixa.type = UIBasicSprite.Type.Simple;
+            faixa.width = pai.width;
             // The band is 1.9 times the label's height, spans the full portrait width and sits 12%
             // of the portrait height below its center; depths +2 and +3 keep the band and the text
             // above the portrait.
-            per.height = Mathf.RoundToInt(slot.LabelName.height * 1.9f);
-            per.color = new Color(0.10f, 0.09f, 0.08f, 0.88f);
-            per.depth = pai.depth + 2;
+            faixa.height = Mathf.RoundToInt(slot.LabelName.height * 1.9f);
+            faixa.color = new Color(0.10f, 0.09f, 0.08f, 0.88f);
+            faixa.depth = pai.depth + 2;
             go.transform.localPosition = new Vector3(0, -pai.height * 0.12f, 0);
             var lab = UnityEngine.Object.Instantiate(slot.LabelName.gameObject, go.transform);
             // a cópia do nome perde a localização e os componentes LabelC*,

@@ -184,7 +184,7 @@ namespace JiMEHistorias
             if (a.Message == null) return null;
             a.Message.ResolveArguments();
             var valor = a.Message.LocalizedValue;
-            if (string.IsNullOrEmpty(valor)) valor = Localization.Get(((LocalizationPacket)a.Message).Key);
+            if (string.IsNullOrEmpty(valor)) valor = Localization.Get(a.Message.Key);
             return valor;
         }
 
@@ -216,7 +216,7 @@ namespace JiMEHistorias
         {
             // A null message gives an empty key, which passes the prefix checks; the a.Message
             // check below then rejects it.
-            string key = ((LocalizationPacket)a.Message)?.Key ?? "";
+            string key = a.Message?.Key ?? "";
             return EscondeSucessos && a.Message != null
                 && !key.StartsWith("TERRAIN_") && !key.StartsWith("TRAVEL_MAP_") && !revelados.Contains(a);
         }
@@ -266,7 +266,7 @@ namespace JiMEHistorias
                     revelados.Add(a);
                     popup.Close(true);
                 }, null);
-            Plugin.Log.LogInfo("[infernal] teste com Revelar: " + (a.Message as LocalizationPacket).Key);
+            Plugin.Log.LogInfo("[infernal] teste com Revelar: " + a.Message.Key);
             // True tells the calling prefix that the popup is up and the original PerformAction
             // must be skipped.
             return true;
@@ -478,7 +478,7 @@ namespace JiMEHistorias
             Vector3 colV = ((v[e] - v[a]) * c1.x - (v[d] - v[a]) * c2.x) / det;
             // Maps any UV to the point of the original plane that would carry it, so the new
             // corners stay on the card's surface.
-            System.Func<Vector2, Vector3> p = q => v[a] + colU * (q.x - uv[a].x) + colV * (q.y - uv[a].y);
+            Func<Vector2, Vector3> p = q => v[a] + colU * (q.x - uv[a].x) + colV * (q.y - uv[a].y);
             var mesh = new Mesh { name = "quadro_infernal" };
             float topo = 1f + extraEmCima;
             // The corners sit at u 0..1 and v 0..topo, while the UVs stay 0..1. Example: 0.25
@@ -566,10 +566,10 @@ namespace JiMEHistorias
             var rt = RenderTexture.GetTemporary(tex.width, tex.height, 0, RenderTextureFormat.ARGB32);
             Graphics.Blit(tex, rt);
             var previo = RenderTexture.active; RenderTexture.active = rt;
-            var cont = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false) { name = tex.name + "_dourado" };
-            cont.wrapMode = TextureWrapMode.Clamp;
-            cont.ReadPixels(new Rect(0, 0, tex.width, tex.height), 0, 0); RenderTexture.active = previo; RenderTexture.ReleaseTemporary(rt);
-            var pixels = cont.GetPixels32();
+            var dourada = new Texture2D(tex.width, tex.height, TextureFormat.RGBA32, false) { name = tex.name + "_dourado" };
+            dourada.wrapMode = TextureWrapMode.Clamp;
+            dourada.ReadPixels(new Rect(0, 0, tex.width, tex.height), 0, 0); RenderTexture.active = previo; RenderTexture.ReleaseTemporary(rt);
+            var pixels = dourada.GetPixels32();
             // The band runs from 10.8% to 13.6% of the height; for a 1000-pixel texture, rows 108
             // to 135.
             int w = tex.width, y0 = (int)(tex.height * 0.108f), y1 = (int)(tex.height * 0.136f);
@@ -589,9 +589,9 @@ namespace JiMEHistorias
                     tocados++;
                 }
             // Apply uploads the edited pixels to the GPU; false skips mipmap generation.
-            cont.SetPixels32(pixels); cont.Apply(false);
+            dourada.SetPixels32(pixels); dourada.Apply(false);
             Plugin.Log.LogInfo($"[infernal] faixa dourada do Dificil: {tocados} pixels recoloridos");
-            return cont;
+            return dourada;
         }
 
         static IEnumerator Exportar(CampaignDifficultySelection tela)
@@ -749,7 +749,7 @@ namespace JiMEHistorias
                             ok => t.Method("OnChoice", new[] { typeof(MessageChoiceItem) }, new object[] { soma >= exigido ? passar : falhar }).GetValue(),
                             // cada ajuste no contador soma ou tira sucessos
                             delta => soma = Mathf.Clamp(soma + delta, 0, 99));
-                        Plugin.Log.LogInfo($"[infernal] teste Passar/Falhar virou seletor (exige {exigido}): {(__instance.Message as LocalizationPacket).Key}");
+                        Plugin.Log.LogInfo($"[infernal] teste Passar/Falhar virou seletor (exige {exigido}): {__instance.Message.Key}");
                         return false;
                     }
                     {
@@ -763,7 +763,7 @@ namespace JiMEHistorias
                         // If a pass or fail choice appears among other options, several heroes are
                         // addressed, or the text contains "Indique", the result is hidden behind
                         // Reveal first.
-                        if (passar != null || falhar != null || Infernal.VariosHerois.IsMatch(texto) || texto.IndexOf("Indique", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                        if (passar != null || falhar != null || Infernal.VariosHerois.IsMatch(texto) || texto.IndexOf("Indique", StringComparison.OrdinalIgnoreCase) >= 0)
                             return !Infernal.MostrarRevelar(__instance, semNumero);
                         PopupOptions opcoes; Traverse t;
                         MessagePopup popup = Infernal.Abrir(__instance, out opcoes, out t);
@@ -774,7 +774,7 @@ namespace JiMEHistorias
                         popup.ShowMultipleChoiceMessage(new LocalizationPacket("SDA_INF_OFERTA"), opcoes,
                             __instance.Choices, __instance.CancelChoice,
                             Infernal.Metodo<MessagePopup.ChoiceSelectedDelegate>(__instance, "OnChoice"), null);
-                        Plugin.Log.LogInfo($"[infernal] oferta de teste sem numero: {(__instance.Message as LocalizationPacket).Key}");
+                        Plugin.Log.LogInfo($"[infernal] oferta de teste sem numero: {__instance.Message.Key}");
                         return false;
                     }
                 }
@@ -809,7 +809,7 @@ namespace JiMEHistorias
                             ok => t.Method("OnDecision", new[] { typeof(bool) }, new object[] { soma >= exigido }).GetValue(),
                             // cada ajuste no contador soma ou tira sucessos
                             delta => soma = Mathf.Clamp(soma + delta, 0, 99));
-                        Plugin.Log.LogInfo($"[infernal] teste Passar/Falhar (confirmar) virou seletor (exige {exigido}): {(__instance.Message as LocalizationPacket).Key}");
+                        Plugin.Log.LogInfo($"[infernal] teste Passar/Falhar (confirmar) virou seletor (exige {exigido}): {__instance.Message.Key}");
                         return false;
                     }
                     int unused;
@@ -824,7 +824,7 @@ namespace JiMEHistorias
                     Textos.Definir("SDA_INF_OFERTA", semNumeroC);
                     popupC.ShowConfirmCancelMessage(new LocalizationPacket("SDA_INF_OFERTA"), __instance.ConfirmLabel, __instance.CancelLabel, opcoesC,
                         Infernal.Metodo<MessagePopup.DecisionDelegate>(__instance, "OnDecision"));
-                    Plugin.Log.LogInfo($"[infernal] oferta de teste sem numero (confirmar): {(__instance.Message as LocalizationPacket).Key}");
+                    Plugin.Log.LogInfo($"[infernal] oferta de teste sem numero (confirmar): {__instance.Message.Key}");
                     return false;
                 }
                 catch (Exception e) { Plugin.Log.LogWarning($"[infernal] confirmar com teste: {e.Message}"); return true; }
@@ -852,7 +852,7 @@ namespace JiMEHistorias
                     popup.ShowChallengeMessage(new LocalizationPacket("SDA_INF_ACUMULADO"), opcoes, false,
                         Infernal.Metodo<MessagePopup.DecisionDelegate>(__instance, "OnResult"),
                         Infernal.Metodo<MessagePopup.ChallengeValueChangedDelegate>(__instance, "OnValueChanged"));
-                    Plugin.Log.LogInfo($"[infernal] teste acumulado sem numero: {(__instance.Message as LocalizationPacket).Key}");
+                    Plugin.Log.LogInfo($"[infernal] teste acumulado sem numero: {__instance.Message.Key}");
                     return false;
                 }
                 catch (Exception e) { Plugin.Log.LogWarning($"[infernal] teste acumulado: {e.Message}"); return true; }
