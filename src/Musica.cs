@@ -107,7 +107,7 @@ namespace JiMEHistorias
         {
             // A real-time wait keeps the check running even when game time is scaled or paused;
             // the same wait object is reused on every pass.
-            var espera = new UnityEngine.WaitForSecondsRealtime(1f);
+            var espera = new WaitForSecondsRealtime(1f);
             while (true)
             {
                 yield return espera;
@@ -161,7 +161,7 @@ namespace JiMEHistorias
             // Example: with enemies in play and "09 Spooky Forest" playing, the tense list
             // contains it, so nothing changes. Once the enemies are gone, the calm list lacks it
             // and a calm track is picked.
-            if (!vazia && atual != null && System.Linq.Enumerable.Any(faixas, f => f.Clip == atual)) return;
+            if (!vazia && atual != null && faixas.Any(f => f.Clip == atual)) return;
 
             if (vazia) Plugin.Log.LogInfo("[musica] a faixa " + atual + " terminou e nada tocou em seguida: escolhendo outra");
 

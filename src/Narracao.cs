@@ -205,11 +205,11 @@ namespace JiMEHistorias
                 return NarracaoOficial.AudioDaChave(entry.MessageKey);
             }
             // Senão, o áudio do RestStoryKey do card e, por fim, o do card.
-            string chavePrefacio = NarracaoOficial.AudioDaChave(card.RestStoryKey);
+            string nome = NarracaoOficial.AudioDaChave(card.RestStoryKey);
             // Example: a card whose RestStoryKey has no audio but whose Id is in Cards plays that
             // name; if neither gives a name, the result is null.
-            if (chavePrefacio == null && !Cards.TryGetValue(card.Id, out chavePrefacio)) return null;
-            return chavePrefacio;
+            if (nome == null && !Cards.TryGetValue(card.Id, out nome)) return null;
+            return nome;
         }
 
         private static System.Collections.IEnumerator Tocar(string nome)
@@ -460,7 +460,7 @@ namespace JiMEHistorias
             private static void Postfix(SetObjective __instance)
             {
                 // Only localized objective messages have a key; all others are ignored.
-                var key = (__instance.Message as LocalizationPacket)?.Key;
+                var key = __instance.Message?.Key;
                 if (key == null || !UltimaEtapa.TryGetValue(key, out int adv)) return;
                 Plugin.Log.LogInfo("[narracao] ultima etapa: baixando o capitulo " + adv);
                 // Starts downloading the next chapter's speech before VigiarCapitulo would see the
@@ -527,7 +527,7 @@ namespace JiMEHistorias
             {
                 // TocarDaAcao receives the key that ChaveComAudio picks, with AudioDaMensagem as
                 // the test for audio; the tense-dialog check uses that same key.
-                TocarDaAcao(__instance, NarracaoOficial.ChaveComAudio(__instance.Message as LocalizationPacket, k => AudioDaMensagem(k) != null));
+                TocarDaAcao(__instance, NarracaoOficial.ChaveComAudio(__instance.Message, k => AudioDaMensagem(k) != null));
             }
         }
 
@@ -537,7 +537,7 @@ namespace JiMEHistorias
         {
             private static void Postfix(SpawnEnemyGroup __instance)
             {
-                TocarDaAcao(__instance, NarracaoOficial.ChaveComAudio(__instance.Message as LocalizationPacket, k => AudioDaMensagem(k) != null));
+                TocarDaAcao(__instance, NarracaoOficial.ChaveComAudio(__instance.Message, k => AudioDaMensagem(k) != null));
             }
         }
 
@@ -546,7 +546,7 @@ namespace JiMEHistorias
         {
             private static void Postfix(SpawnRandomEnemyGroups __instance)
             {
-                TocarDaAcao(__instance, NarracaoOficial.ChaveComAudio(__instance.Message as LocalizationPacket, k => AudioDaMensagem(k) != null));
+                TocarDaAcao(__instance, NarracaoOficial.ChaveComAudio(__instance.Message, k => AudioDaMensagem(k) != null));
             }
         }
 

@@ -50,7 +50,7 @@ public static class NarracaoOficial
             try
             {
                 var sg = FFG.JIME.GameData.Game?.SerializedGame;
-                return sg != null && sg.CampaignId != 900;
+                return sg != null && sg.CampaignId != Sociedade.IdCampanha;
             }
             catch { return false; }
         }
@@ -70,7 +70,7 @@ public static class NarracaoOficial
     /// LocationAlert_Audio filter offers its LocalizationKey key, then its CompressedStringData.
     /// With no match the packet key is still returned, so null comes only from a null packet.
     /// </summary>
-    public static string ChaveComAudio(LocalizationPacket pacote, System.Func<string, bool> temAudio)
+    public static string ChaveComAudio(LocalizationPacket pacote, Func<string, bool> temAudio)
     {
         if (pacote == null) return null;
         if (temAudio(pacote.Key)) return pacote.Key;
@@ -224,7 +224,7 @@ public static class Nuvem
     }
 
     public static string Texto(string caminho)
-        => System.Text.Encoding.UTF8.GetString(Baixar(caminho));
+        => Encoding.UTF8.GetString(Baixar(caminho));
 
     /// <summary>
     /// The empty using around GetResponse completes the call and surfaces HTTP errors as
@@ -249,7 +249,7 @@ public static class Nuvem
         // Names absent from the server list return null without a request, and cached bytes skip a
         // second download.
         if (!Ativa || !lista.Contains(arquivo)) return null;
-        lock (imagens) if (imagens.TryGetValue(arquivo, out var em)) return em;
+        lock (imagens) if (imagens.TryGetValue(arquivo, out var emCache)) return emCache;
         var data = Baixar("/a/" + arquivo);
         lock (imagens) imagens[arquivo] = data;
         return data;
@@ -275,7 +275,7 @@ public static class Nuvem
     public static bool ImagensProntas;
 
     // Chaves de dialogo que o servidor sabe narrar
-    public static IEnumerable<string> Narracoes(System.Func<string, bool> filtro)
+    public static IEnumerable<string> Narracoes(Func<string, bool> filtro)
         => lista.Where(a => a.EndsWith(".ogg")).Select(a => a.Substring(0, a.Length - 4)).Where(filtro).ToList();
 
     /// <summary>
