@@ -70,7 +70,7 @@ namespace JiMEHistorias
         }
 
         // heróis criados pelo mod
-        static readonly System.Collections.Generic.List<HeroModel> criados = new System.Collections.Generic.List<HeroModel>();
+        static readonly List<HeroModel> criados = new List<HeroModel>();
 
         static void CriarTodos(JIME_Database db)
         {
@@ -145,7 +145,7 @@ namespace JiMEHistorias
             /// the switch file missing and six heroes that include both mod heroes, the caller gets
             /// the other four.
             /// </summary>
-            static void Postfix(ref System.Collections.Generic.List<HeroModel> __result)
+            static void Postfix(ref List<HeroModel> __result)
             {
                 if (__result == null || criados.Count == 0 || Liberados) return;
                 if (!__result.Any(criados.Contains)) return;
@@ -263,7 +263,7 @@ namespace JiMEHistorias
                 yield return null;
             // Iterates a copy because the coroutine yields between files, and a Registrar call
             // during a yield would invalidate a live dictionary enumerator.
-            foreach (var r in new System.Collections.Generic.List<Registro>(registros.Values))
+            foreach (var r in new List<Registro>(registros.Values))
             {
                 if (r.Original != null) continue;
                 try
@@ -345,7 +345,7 @@ namespace JiMEHistorias
     }
     // imagem do mod na tela de carregamento: recorta pelo uvRect para manter a
     // proporção; qualquer outra imagem usa o uv inteiro
-    [HarmonyPatch(typeof(FFG.JIME.UI_Game), "SetLoadingScreenTexture")]
+    [HarmonyPatch(typeof(UI_Game), "SetLoadingScreenTexture")]
     static class PatchTelaCarregamento
     {
         /// <summary>
@@ -353,7 +353,7 @@ namespace JiMEHistorias
         /// For example, a 1920x1080 area (1.78) and a 1000x1000 image (1.0) take the else branch: v
         /// is 0.5625 and the band runs from 0.21875 to 0.78125 of the height.
         /// </summary>
-        static void Postfix(FFG.JIME.UI_Game __instance, UnityEngine.Sprite sprite)
+        static void Postfix(UI_Game __instance, Sprite sprite)
         {
             var tx = __instance.TextureLoadingScreen;
             if (tx == null) return;
@@ -362,7 +362,7 @@ namespace JiMEHistorias
             if (sprite == null || tex == null || !Imagens.EhDoMod(tex))
             {
                 // Resetting to the full rect undoes a crop left by an earlier mod image.
-                if (tx != null) tx.uvRect = new UnityEngine.Rect(0, 0, 1, 1);
+                if (tx != null) tx.uvRect = new Rect(0, 0, 1, 1);
                 return;
             }
             float alvo = (float)tx.width / tx.height;
@@ -370,12 +370,12 @@ namespace JiMEHistorias
             if (img > alvo)
             {
                 float u = alvo / img;
-                tx.uvRect = new UnityEngine.Rect((1 - u) / 2, 0, u, 1);
+                tx.uvRect = new Rect((1 - u) / 2, 0, u, 1);
             }
             else
             {
                 float v = img / alvo;
-                tx.uvRect = new UnityEngine.Rect(0, (1 - v) / 2, 1, v);
+                tx.uvRect = new Rect(0, (1 - v) / 2, 1, v);
             }
             Plugin.Log.LogInfo($"[carregamento] area {tx.width}x{tx.height}, imagem {tex.width}x{tex.height}, uv {tx.uvRect}");
         }

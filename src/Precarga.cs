@@ -85,7 +85,7 @@ namespace JiMEHistorias
                     "[precarga] manifesto: {0} aventuras oficiais, {1} encontros",
                     chavesAventura.Count, chavesEncontro.Count));
             }
-            catch (System.Exception e)
+            catch (Exception e)
             {
                 Plugin.Log.LogWarning("[precarga] manifesto indisponivel (so sob demanda): " + e.Message);
             }
@@ -105,7 +105,7 @@ namespace JiMEHistorias
                 yield return espera;
                 // Catching here keeps an exception in Passo from ending the coroutine.
                 try { Passo(); }
-                catch (System.Exception e)
+                catch (Exception e)
                 {
                     if (!errou)
                     {
@@ -136,7 +136,7 @@ namespace JiMEHistorias
             // Official campaign means a loaded game whose campaign id is non-negative and not 900,
             // with a current adventure id set.
             bool campanha = partida != null
-                && partida.CampaignId >= 0 && partida.CampaignId != 900
+                && partida.CampaignId >= 0 && partida.CampaignId != Sociedade.IdCampanha
                 && partida.CurrentAdventureId >= 0;
 
             // Saiu da campanha oficial (voltou ao menu, abriu outra, comecou partida
@@ -170,11 +170,11 @@ namespace JiMEHistorias
                     if (capAtual >= 0)
                     {
                         // The returned counts are used only for the log line.
-                        int gone = Nuvem.Desmarcar("cap:" + capAtual, null);
-                        int gm = Nuvem.Desmarcar("mapa", null);
+                        int liberadosCapitulo = Nuvem.Desmarcar("cap:" + capAtual, null);
+                        int liberadosMapa = Nuvem.Desmarcar("mapa", null);
                         Plugin.Log.LogInfo(string.Format(
                             "[precarga] capitulo {0} -> {1}: liberados {2} audios do capitulo e {3} do mapa (os compartilhados ficam). {4}",
-                            capAtual, adv, gone, gm, Nuvem.Resumo()));
+                            capAtual, adv, liberadosCapitulo, liberadosMapa, Nuvem.Resumo()));
                     }
                     // Clearing the seen marks lets the new chapter's map mark everything again
                     // under the "mapa" tag that was just released.
@@ -263,9 +263,9 @@ namespace JiMEHistorias
             {
                 // Keys containing INTRO, START or BEGIN are added first, so their audio sits at
                 // the front of the list.
-                var textoIntro = ch.Where(k =>
+                var chavesIntro = ch.Where(k =>
                     k.Contains("INTRO") || k.Contains("START") || k.Contains("BEGIN"));
-                foreach (var k in textoIntro) Add(AudioDaChave(k));
+                foreach (var k in chavesIntro) Add(AudioDaChave(k));
                 foreach (var k in ch) Add(AudioDaChave(k));
             }
 
@@ -300,7 +300,7 @@ namespace JiMEHistorias
         /// </summary>
         private static void VarrerMapa()
         {
-            var gc = FFG.JIME.GameController.Instance;
+            var gc = GameController.Instance;
             var aventura = gc != null ? gc.CurrentAdventure : null;
             if (aventura == null) return;
 
@@ -310,9 +310,9 @@ namespace JiMEHistorias
             // a) chaves de exploracao de cada peca do mapa, cada uma uma vez.
             try
             {
-                var mapa = gc.GameMap?.Sections ?? new List<FFG.JIME.Section>();
+                var mapa = gc.GameMap?.Sections ?? new List<Section>();
                 foreach (var secao in mapa)
-                    foreach (var t in secao?.Tiles ?? new List<FFG.JIME.Tile>())
+                    foreach (var t in secao?.Tiles ?? new List<Tile>())
                     {
                         if (t == null) continue;
                         // As chaves sobrescritas da peca valem no lugar das padrao do modelo.
@@ -332,7 +332,7 @@ namespace JiMEHistorias
             {
                 // The encounter is marked as seen even when the manifest has no entry for it, so
                 // it is not looked up again on this map.
-                foreach (var en in aventura.ActiveEncounters ?? new List<FFG.JIME.GameNode>())
+                foreach (var en in aventura.ActiveEncounters ?? new List<GameNode>())
                     if (en != null && en.EncounterId >= 0 && Novo("E:" + en.EncounterId)
                          && chavesEncontro.TryGetValue(en.EncounterId, out var ep)) { chaves.AddRange(ep); encontros++; }
             }
@@ -341,7 +341,7 @@ namespace JiMEHistorias
             // c) chaves das ativacoes dos inimigos em jogo, a entrar e da reserva.
             try
             {
-                var modelos = new List<FFG.JIME.EnemyModel>();
+                var modelos = new List<EnemyModel>();
                 if (aventura.EnemiesInPlay != null)
                     modelos.AddRange(aventura.EnemiesInPlay.Where(e => e != null).Select(e => e.Model));
                 if (aventura.PendingEnemiesToAdd != null)
@@ -357,8 +357,8 @@ namespace JiMEHistorias
                     // All five key fields of every normal and special activation are added, even
                     // null ones; AudioDaChave returns null for null or empty keys, and those are
                     // filtered out later.
-                    foreach (var a in (m.Activations ?? new FFG.JIME.EnemyActivationModel[0])
-                        .Concat(m.SpecialActivations ?? new FFG.JIME.EnemyActivationModel[0]))
+                    foreach (var a in (m.Activations ?? new EnemyActivationModel[0])
+                        .Concat(m.SpecialActivations ?? new EnemyActivationModel[0]))
                         if (a != null)
                             chaves.AddRange(new[] { a.KeyActivation, a.KeyAttackFlavor,
                                 a.KeyAttackAdditionalEffect, a.KeyAltActivation, a.KeyInterruptActivation });
@@ -368,7 +368,7 @@ namespace JiMEHistorias
 
             // d) narracoes dos terrenos presentes; um codigo terminado em S tambem
             // casa na forma sem o S.
-            var narrDeTerreno = new List<string>();
+            var audiosDoMapa = new List<string>();
             try
             {
                 // Only the dictionary keys, used as terrain node ids, matter here; the counts are
@@ -384,21 +384,21 @@ namespace JiMEHistorias
                     var novos = Nuvem.Narracoes(n2 =>
                         (n2.StartsWith("SdA_Msg_OF_TERRAIN_NODE_") || n2.StartsWith("SdA_Msg_OA_Base_TERRAIN_NODE_")) &&
                         codigos.Any(c => n2.Contains("TERRAIN_NODE_" + c + "_") || n2.EndsWith("TERRAIN_NODE_INFO_" + c) || n2.Contains("TERRAIN_NODE_INFO_" + c + "_"))).ToList();
-                    narrDeTerreno.AddRange(novos);
+                    audiosDoMapa.AddRange(novos);
                     terrenos++;
                 }
             }
             catch { }
             // Tile, encounter and enemy keys are resolved here and appended after the terrain
             // audio.
-            narrDeTerreno.AddRange(chaves.Select(AudioDaChave).Where(n => n != null));
+            audiosDoMapa.AddRange(chaves.Select(AudioDaChave).Where(n => n != null));
 
             // Nothing is marked or logged when a scan finds nothing new.
-            if (narrDeTerreno.Count == 0) return;
-            Nuvem.Marcar("mapa", narrDeTerreno.Distinct());
+            if (audiosDoMapa.Count == 0) return;
+            Nuvem.Marcar("mapa", audiosDoMapa.Distinct());
             Plugin.Log.LogInfo(string.Format(
                 "[precarga] mapa: +{0} audios (novos: {1} textos de pecas, {2} encontros, {3} inimigos, {4} terrenos). mapa {5}; capitulo {6}",
-                narrDeTerreno.Distinct().Count(), textosDePeca, encontros, inimigos, terrenos, Nuvem.Situacao("mapa"), Nuvem.Situacao("cap:" + capAtual)));
+                audiosDoMapa.Distinct().Count(), textosDePeca, encontros, inimigos, terrenos, Nuvem.Situacao("mapa"), Nuvem.Situacao("cap:" + capAtual)));
         }
     }
 }

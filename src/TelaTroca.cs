@@ -132,18 +132,18 @@ namespace JiMEHistorias
 
             RestHeroView cartao = tela.HeroViews[Pendente];
             // Players is read with the same position as HeroViews and the serialized HeroInfo.
-            Hero herdado = SingletonBehaviour<GameData>.Instance.Players[Pendente];
+            Hero heroiCaido = SingletonBehaviour<GameData>.Instance.Players[Pendente];
 
             UITexture retrato = cartao.GetComponent<UITexture>();
-            if (retrato != null && herdado?.Model?.Icon?.Asset != null)
+            if (retrato != null && heroiCaido?.Model?.Icon?.Asset != null)
             {
                 // The grey copy is rebuilt only when missing or made from another texture. For
                 // example, an icon named X yields "X_cinza", which matches on later calls and
                 // skips the GPU copy.
-                if (cinzaDoHeroi == null || cinzaDoHeroi.name != herdado.Model.Icon.Asset.name + "_cinza")
+                if (cinzaDoHeroi == null || cinzaDoHeroi.name != heroiCaido.Model.Icon.Asset.name + "_cinza")
                 {
                     if (cinzaDoHeroi != null) Object.Destroy(cinzaDoHeroi);
-                    cinzaDoHeroi = Cinza(herdado.Model.Icon.Asset);
+                    cinzaDoHeroi = Cinza(heroiCaido.Model.Icon.Asset);
                 }
                 retrato.mainTexture = cinzaDoHeroi;
             }
@@ -365,13 +365,13 @@ namespace JiMEHistorias
             painel.depth = 100;
 
             // Full-screen dim backdrop at depth 0.
-            GameObject raiz = Sprite(janela, "Generic_Color", 1600, 1000, 0, new Color(0.02f, 0.015f, 0.01f, 0.74f)).gameObject;
-            NGUITools.AddWidgetCollider(raiz);   // bloqueia cliques no que está por baixo
+            GameObject fundo = Sprite(janela, "Generic_Color", 1600, 1000, 0, new Color(0.02f, 0.015f, 0.01f, 0.74f)).gameObject;
+            NGUITools.AddWidgetCollider(fundo);   // bloqueia cliques no que está por baixo
             // Quadro do diálogo, que também bloqueia cliques, com a faixa do título no alto.
-            UISprite bandeira = Sprite(janela, "Dialog_HeroMenu", 1010, 628, 1, Color.white);
-            bandeira.transform.localPosition = new Vector3(0f, -8f, 0f);
+            UISprite quadro = Sprite(janela, "Dialog_HeroMenu", 1010, 628, 1, Color.white);
+            quadro.transform.localPosition = new Vector3(0f, -8f, 0f);
             // The frame gets its own collider, so clicks inside it don't pass through.
-            NGUITools.AddWidgetCollider(bandeira.gameObject);
+            NGUITools.AddWidgetCollider(quadro.gameObject);
             // Title strip and the thin separator line under it.
             Sprite(janela, "Generic_Color", 968, 52, 3, new Color(0.2f, 0.155f, 0.105f, 1f)).transform.localPosition =
                 new Vector3(0f, 268f, 0f);
@@ -383,12 +383,12 @@ namespace JiMEHistorias
             Rotulo(janela, tit, Textos.Texto("SDA_TROCA_TITULO"), new Vector3(0f, 268f, 0f), 34, 900,
                 new Color(1f, 0.89f, 0.66f), 6);
             // Para o texto corrido, um rótulo do jogo com fonte Garamond.
-            UILabel fontePerg = tela.GetComponentsInChildren<UILabel>(true)
+            UILabel fonte = tela.GetComponentsInChildren<UILabel>(true)
                 .FirstOrDefault(l => (l.trueTypeFont != null && l.trueTypeFont.name.Contains("Garamond"))
                                      || (l.bitmapFont as Object)?.name.Contains("Garamond") == true);
-            Rotulo(janela, fontePerg, Textos.Texto("SDA_TROCA_NARRACAO"), new Vector3(0f, 212f, 0f), 22, 940,
+            Rotulo(janela, fonte, Textos.Texto("SDA_TROCA_NARRACAO"), new Vector3(0f, 212f, 0f), 22, 940,
                 new Color(0.94f, 0.88f, 0.76f), 6);
-            Rotulo(janela, fontePerg, Textos.Texto("SDA_TROCA_INSTRUCAO"), new Vector3(0f, 176f, 0f), 18, 940,
+            Rotulo(janela, fonte, Textos.Texto("SDA_TROCA_INSTRUCAO"), new Vector3(0f, 176f, 0f), 18, 940,
                 new Color(0.81f, 0.76f, 0.65f), 6);
 
             // Cards come before the footer; both read the selection state reset above.
@@ -512,17 +512,17 @@ namespace JiMEHistorias
                 .FirstOrDefault(l => (l.trueTypeFont != null && l.trueTypeFont.name.Contains("Garamond"))
                                      || (l.bitmapFont as Object)?.name.Contains("Garamond") == true);
             // The role-selection title label is the template for the footer's headline labels.
-            UILabel nomeModelo = tela.transform.Find("Panel_Heroes/Panel_RoleSelection/Label_Title")?.GetComponent<UILabel>();
+            UILabel tituloModelo = tela.transform.Find("Panel_Heroes/Panel_RoleSelection/Label_Title")?.GetComponent<UILabel>();
 
             if (selecionado >= 0)
             {
                 // O papel escolhido, com setas para alternar entre os possíveis.
                 GameObject papel = NGUITools.AddChild(areaRodape);
                 papel.transform.localPosition = new Vector3(0f, -184f, 0f);
-                Rotulo(papel, nomeModelo, Textos.Texto("SDA_TROCA_CLASSE"), new Vector3(-215f, 0f, 0f), 22, 120,
+                Rotulo(papel, tituloModelo, Textos.Texto("SDA_TROCA_CLASSE"), new Vector3(-215f, 0f, 0f), 22, 120,
                     new Color(0.91f, 0.85f, 0.66f), 10);
                 Sprite(papel, "Button_MessageBox", 220, 44, 9, Color.white);
-                Rotulo(papel, nomeModelo, classe >= 0 ? Localization.Get(classes[classe].NameKey, false, 0) : "—",
+                Rotulo(papel, tituloModelo, classe >= 0 ? Localization.Get(classes[classe].NameKey, false, 0) : "—",
                     Vector3.zero, 22, 200, new Color(1f, 0.95f, 0.85f), 10);
                 foreach (int dir in new[] { -1, 1 })
                 {
@@ -546,18 +546,18 @@ namespace JiMEHistorias
                 // O que o caído transmite ao substituto: EXP e título herdado.
                 HeroModel h = candidatos[selecionado];
                 SerializedHero caido = GameData.Game.SerializedGame.HeroInfo[Pendente];
-                string nomeD = Localization.Get(h.NameKey, false, 0);
+                string nomeNovo = Localization.Get(h.NameKey, false, 0);
                 // The EXP line uses TrocaHeroi.ExperienciaTotal on the fallen hero's serialized
                 // data.
-                var traco = new List<string> { string.Format(Textos.Texto("SDA_TROCA_EXP"), TrocaHeroi.ExperienciaTotal(caido)) };
+                var heranca = new List<string> { string.Format(Textos.Texto("SDA_TROCA_EXP"), TrocaHeroi.ExperienciaTotal(caido)) };
                 // A negative TitleId, or a title that can't be found, adds no title line.
                 TitleModel titulo = caido.TitleId >= 0 ? UserCollectionManager.GetTitle(caido.TitleId, false) : null;
-                if (titulo != null) traco.Add(string.Format(Textos.Texto("SDA_TROCA_TITULO_HERDADO"), Localization.Get(titulo.NameKey, false, 0)));
+                if (titulo != null) heranca.Add(string.Format(Textos.Texto("SDA_TROCA_TITULO_HERDADO"), Localization.Get(titulo.NameKey, false, 0)));
                 float yH = -226f;
-                Rotulo(areaRodape, nomeModelo, string.Format(Textos.Texto("SDA_TROCA_HERDA"), nomeD),
+                Rotulo(areaRodape, tituloModelo, string.Format(Textos.Texto("SDA_TROCA_HERDA"), nomeNovo),
                     new Vector3(0f, yH, 0f), 22, 700, new Color(0.91f, 0.85f, 0.66f), 10);
                 // The inherited items share one line, joined by a dot separator.
-                Rotulo(areaRodape, fonte, string.Join("   ·   ", traco), new Vector3(0f, yH - 30f, 0f), 18, 560,
+                Rotulo(areaRodape, fonte, string.Join("   ·   ", heranca), new Vector3(0f, yH - 30f, 0f), 18, 560,
                     new Color(0.9f, 0.86f, 0.75f), 10);
             }
             else
