@@ -238,11 +238,11 @@ namespace JiMEHistorias
             // branch.
             return Nova<DifficultySwitch>(a => { a.Normal = A.Ev(normal); a.Hard = A.Ev(dificil); a.Adventure = A.Ev(normal); });
         }
-        public static IntOperator Multiplicar(string a1, int fator, string destino)
+        public static IntOperator Multiplicar(string var, int fator, string destino)
         {
             // Multiplicar("pts",2,"total") with pts=3 stores 6 in total; pts itself is not
             // changed.
-            return Nova<IntOperator>(a => { a.integer1 = A.Var(a1); a.integer2 = A.I(fator); a.operation = IntOperator.Operation.Multiply; a.storeResult = A.Var(destino); });
+            return Nova<IntOperator>(a => { a.integer1 = A.Var(var); a.integer2 = A.I(fator); a.operation = IntOperator.Operation.Multiply; a.storeResult = A.Var(destino); });
         }
         public static IntSwitch Comparar(string var, params (int, string)[] casos)
         {
@@ -280,11 +280,11 @@ namespace JiMEHistorias
         {
             return Nova<DisplayMessagePlayerChoice>(a => { a.Message = A.Txt(chave); a.PlayerIndex = A.Var(varIndice); a.CanSkip = A.B(false); });
         }
-        public static IntCompare IntIgual(string a1, string a2, string seIgual, string seDiferente)
+        public static IntCompare IntIgual(string var1, string var2, string seIgual, string seDiferente)
         {
             // Less-than and greater-than both send seDiferente, turning the three-way compare into
             // equal or not equal.
-            return Nova<IntCompare>(a => { a.integer1 = A.Var(a1); a.integer2 = A.Var(a2); a.equal = A.Ev(seIgual); a.lessThan = A.Ev(seDiferente); a.greaterThan = A.Ev(seDiferente); });
+            return Nova<IntCompare>(a => { a.integer1 = A.Var(var1); a.integer2 = A.Var(var2); a.equal = A.Ev(seIgual); a.lessThan = A.Ev(seDiferente); a.greaterThan = A.Ev(seDiferente); });
         }
 
         // ---- Inimigos ----

@@ -30,7 +30,7 @@ namespace JiMEHistorias
         public class Estado
         {
             public string Nome;
-            public HutongGames.PlayMaker.FsmStateAction[] Acoes;
+            public FsmStateAction[] Acoes;
             public readonly List<(string, string)> Saidas = new List<(string, string)>();
             public Estado Vai(string ev, string destino) { Saidas.Add((ev, destino)); return this; }
             /// <summary>
@@ -62,7 +62,7 @@ namespace JiMEHistorias
                 if (e.Saidas[i].Item1 == ev) e.Saidas[i] = (ev, novoDestino);
         }
 
-        public Estado E(string nome, params HutongGames.PlayMaker.FsmStateAction[] acoes)
+        public Estado E(string nome, params FsmStateAction[] acoes)
         { var e = new Estado { Nome = nome, Acoes = acoes }; estados.Add(e); return e; }
         public Roteiro Global(string ev, string destino)
         { globais.Add((ev, destino)); return this; }
@@ -77,8 +77,7 @@ namespace JiMEHistorias
         // usados marcados como globais, e salva as acoes de cada estado.
         public void Aplicar(string inicio)
         {
-            var traverse = Traverse.Create(pm);
-            traverse.Field("fsmTemplate").SetValue(null);
+            Traverse.Create(pm).Field("fsmTemplate").SetValue(null);
             var fsm = pm.Fsm;
             // FINISHED is always declared, even if no exit uses it.
             var nomes = new HashSet<string> { "FINISHED" };

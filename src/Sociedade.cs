@@ -92,7 +92,7 @@ namespace JiMEHistorias
         /// Pre-incremented before each use, so the first encounter gets 9000101, the next 9000102,
         /// and so on, in the order of the Encontro calls.
         /// </summary>
-        static int proximoIdEncontro = Sociedade.IdCampanha * 10000 + 100;
+        static int proximoIdEncontro = IdCampanha * 10000 + 100;
 
         /// <summary>
         /// Read from disk on every access rather than cached. When the file is present, only
@@ -179,15 +179,15 @@ namespace JiMEHistorias
             // Pairs an enemy-spawn key, as passed to A.Inimigo or used for threat messages, with
             // an integer stored in Dificil.Orcamento. Keys without an entry are simply absent from
             // the table.
-            foreach (var (pref, pin) in new[] { ("SDA1_AMEACA_3", 7), ("SDA1_AMEACA_5", 9), ("SDA2_AMEACA_1", 6), ("SDA2_AMEACA_3", 8), ("SDA2_AMEACA_5", 10), ("SDA3_AMEACA_1", 7), ("SDA3_AMEACA_3", 8), ("SDA3_AMEACA_5", 10), ("SDA_FERNY_RUFIOES", 6), ("SDA_MARGEM_VAZIA_INIMIGOS", 4), ("SDA_EV_BARRIL_INIMIGO", 4), ("SDA_EV_ROJAO_INIMIGO", 4), ("SDA_EV_ESPANTALHO_INIMIGO", 4), ("SDA_EV_BRIGA_INIMIGO", 4), ("SDA_EV_PEDAGIO_INIMIGO", 6) })
+            foreach (var (chave, orcamento) in new[] { ("SDA1_AMEACA_3", 7), ("SDA1_AMEACA_5", 9), ("SDA2_AMEACA_1", 6), ("SDA2_AMEACA_3", 8), ("SDA2_AMEACA_5", 10), ("SDA3_AMEACA_1", 7), ("SDA3_AMEACA_3", 8), ("SDA3_AMEACA_5", 10), ("SDA_FERNY_RUFIOES", 6), ("SDA_MARGEM_VAZIA_INIMIGOS", 4), ("SDA_EV_BARRIL_INIMIGO", 4), ("SDA_EV_ROJAO_INIMIGO", 4), ("SDA_EV_ESPANTALHO_INIMIGO", 4), ("SDA_EV_BRIGA_INIMIGO", 4), ("SDA_EV_PEDAGIO_INIMIGO", 6) })
             {
-                Dificil.Orcamento[pref] = pin;
+                Dificil.Orcamento[chave] = orcamento;
             }
             // Pairs each fixed-size rider spawn key with the size its builder writes; PatchReforco
             // adds one in the hard modes.
-            foreach (var (pref, tamanho) in new[] { ("SDA1_AMEACA_4", 1), ("SDA2_AMEACA_4", 1), ("SDA_CAVALEIRO_DESCOBERTO", 1), ("SDA_PEGADAS_CAVALEIRO", 1), ("SDA_BALSA_CAVALEIROS", 2), ("SDA3_NOITE_CAVALEIROS", 3), ("SDA_EV_CAVALO_INIMIGO", 1) })
+            foreach (var (chave, tamanho) in new[] { ("SDA1_AMEACA_4", 1), ("SDA2_AMEACA_4", 1), ("SDA_CAVALEIRO_DESCOBERTO", 1), ("SDA_PEGADAS_CAVALEIRO", 1), ("SDA_BALSA_CAVALEIROS", 2), ("SDA3_NOITE_CAVALEIROS", 3), ("SDA_EV_CAVALO_INIMIGO", 1) })
             {
-                Dificil.Reforco[pref] = tamanho;
+                Dificil.Reforco[chave] = tamanho;
             }
             Base.VariavelGlobalInt(PoneiBillVar, 0);
             Base.VariavelGlobalInt(GandalfTraicao, 0);
@@ -211,7 +211,7 @@ namespace JiMEHistorias
             // matching prefab template at registration, so model and prefab come from the same
             // kind of encounter.
             foreach (var ev in EventosFesta)
-                Encontro(ev.Prefixo, ev.Pessoa ? 100100 : 100101, 0, 0);
+                Encontro(ev.Prefab, ev.Pessoa ? 100100 : 100101, 0, 0);
             Encontro("FestaPergaminhos", 100101, 0, 0);
 
             Encontro("FugaPlantacao", 100101, 0, 0);
@@ -223,7 +223,7 @@ namespace JiMEHistorias
             Encontro("FugaPegadas", 100101, 0, 0);
             Encontro("FugaMariposa", 100101, 0, 0);
             foreach (var ev in EventosFuga)
-                Encontro(ev.Prefixo, ev.Pessoa ? 100100 : 100101, 0, 0);
+                Encontro(ev.Prefab, ev.Pessoa ? 100100 : 100101, 0, 0);
 
             Encontro("PoneiPorteiro", 100100, 0, 0);
             Encontro("PoneiFerny", 100100, 0, 0);
@@ -231,7 +231,7 @@ namespace JiMEHistorias
             Encontro("PoneiBill", 100100, 0, 0);
             Encontro("PoneiVozSaruman", 100101, 0, 0);
             foreach (var ev in EventosPonei)
-                Encontro(ev.Prefixo, ev.Pessoa ? 100100 : 100101, 0, 0);
+                Encontro(ev.Prefab, ev.Pessoa ? 100100 : 100101, 0, 0);
 
             // Looked up now but used later. The option lambdas in the event tables and the Montar
             // builders read these fields only when a prefab is built.
@@ -298,15 +298,15 @@ namespace JiMEHistorias
             // The foreach variable is a fresh variable per iteration in C#, so each lambda keeps
             // its own ev. Ops() is called inside the lambda, so each build gets new Op objects.
             foreach (var ev in EventosFesta)
-                Base.RegistrarPrefab(ev.Prefixo, () => EncontroEscolha(ev.Prefixo, ev.Pessoa ? MoldePessoa : MoldeBusca, ev.Chave, null, ev.Ops()));
+                Base.RegistrarPrefab(ev.Prefab, () => EncontroEscolha(ev.Prefab, ev.Pessoa ? MoldePessoa : MoldeBusca, ev.Chave, null, ev.Ops()));
             // Random-event pools per adventure: the encounter models in the same order as the
             // table, paired with an int array passed through as given.
-            Base.EventosSorteados[90001] = (EventosFesta.Select(e => enc[e.Prefixo]).ToArray(), new[] { 0, 1, 1, 1, 1 });
+            Base.EventosSorteados[90001] = (EventosFesta.Select(e => enc[e.Prefab]).ToArray(), new[] { 0, 1, 1, 1, 1 });
             Base.BuscaDeItem[90002] = 2;
             Base.BuscaDeItem[90003] = 4;
             foreach (var ev in EventosFuga)
-                Base.RegistrarPrefab(ev.Prefixo, () => EncontroEscolha(ev.Prefixo, ev.Pessoa ? MoldePessoa : MoldeBusca, ev.Chave, null, ev.Ops()));
-            Base.EventosSorteados[90002] = (EventosFuga.Select(e => enc[e.Prefixo]).ToArray(), new[] { 0, 0, 1, 1, 1, 1, 0 });
+                Base.RegistrarPrefab(ev.Prefab, () => EncontroEscolha(ev.Prefab, ev.Pessoa ? MoldePessoa : MoldeBusca, ev.Chave, null, ev.Ops()));
+            Base.EventosSorteados[90002] = (EventosFuga.Select(e => enc[e.Prefab]).ToArray(), new[] { 0, 0, 1, 1, 1, 1, 0 });
             Base.RegistrarPrefab("FestaPergaminhos", MontarFestaPergaminhos);
             Base.RegistrarPrefab("FugaPlantacao", MontarFugaPlantacao);
             Base.RegistrarPrefab("FugaCavaleiro", MontarFugaCavaleiro);
@@ -326,8 +326,8 @@ namespace JiMEHistorias
             Base.RegistrarPrefab("PoneiBill", MontarPoneiBill);
             Base.RegistrarPrefab("PoneiVozSaruman", MontarPoneiVozSaruman);
             foreach (var ev in EventosPonei)
-                Base.RegistrarPrefab(ev.Prefixo, () => EncontroEscolha(ev.Prefixo, ev.Pessoa ? MoldePessoa : MoldeBusca, ev.Chave, null, ev.Ops()));
-            Base.EventosSorteados[90003] = (EventosPonei.Select(e => enc[e.Prefixo]).ToArray(), new[] { 0, 1, 0, 1, 1, 1 });
+                Base.RegistrarPrefab(ev.Prefab, () => EncontroEscolha(ev.Prefab, ev.Pessoa ? MoldePessoa : MoldeBusca, ev.Chave, null, ev.Ops()));
+            Base.EventosSorteados[90003] = (EventosPonei.Select(e => enc[e.Prefab]).ToArray(), new[] { 0, 1, 0, 1, 1, 1 });
             Base.SecoesCidade[90003] = new[] { 2, 3, 4, 5 };
         }
 
@@ -674,45 +674,45 @@ namespace JiMEHistorias
             int tituloFinal = 0, int tituloMinHerois = 1)
         {
             var go = Base.Molde(molde, nome);
-            var sx = new Roteiro(go.GetComponent<PlayMakerFSM>()).Int("Resultado", 0).Int("EP", 0).Int("Quem", -1);
-            sx.Global("REVEALED", "Revelado");
-            sx.E("Espera").Depois("Clique");
-            sx.E("Revelado", A.Msg(p + "_INICIO")).Depois("Processado");
-            sx.E("Processado", A.FimProcessamento()).Depois("Clique");
+            var r = new Roteiro(go.GetComponent<PlayMakerFSM>()).Int("Resultado", 0).Int("EP", 0).Int("Quem", -1);
+            r.Global("REVEALED", "Revelado");
+            r.E("Espera").Depois("Clique");
+            r.E("Revelado", A.Msg(p + "_INICIO")).Depois("Processado");
+            r.E("Processado", A.FimProcessamento()).Depois("Clique");
 
             // The plain version clicks straight into the choice. The hero version first checks
             // whether the hero is present and picks EscolhaG or Escolha.
             if (heroi == null)
             {
-                sx.E("Clique").Vai("NODE CLICKED", "Escolha");
+                r.E("Clique").Vai("NODE CLICKED", "Escolha");
             }
             else
             {
-                sx.E("Clique").Vai("NODE CLICKED", "QualVersao");
-                sx.E("QualVersao", A.TemHeroi(heroi, "SIM", "NAO", null)).Vai("SIM", "EscolhaG").Vai("NAO", "Escolha");
+                r.E("Clique").Vai("NODE CLICKED", "QualVersao");
+                r.E("QualVersao", A.TemHeroi(heroi, "SIM", "NAO", null)).Vai("SIM", "EscolhaG").Vai("NAO", "Escolha");
                 // Without a separate list, the hero variant reuses ops but under the "_G" keys.
                 // Its state names get suffix "G", so they do not clash with the plain branch built
                 // next.
-                Escolhas(sx, p + "_G", "EscolhaG", "Clique", tituloFinal > 0 ? "TituloFinal" : "Aviso", "G", opsHeroi ?? ops);
+                Escolhas(r, p + "_G", "EscolhaG", "Clique", tituloFinal > 0 ? "TituloFinal" : "Aviso", "G", opsHeroi ?? ops);
             }
-            Escolhas(sx, p, "Escolha", "Clique", tituloFinal > 0 ? "TituloFinal" : "Aviso", "", ops);
+            Escolhas(r, p, "Escolha", "Clique", tituloFinal > 0 ? "TituloFinal" : "Aviso", "", ops);
 
             if (tituloFinal > 0)
             {
                 // Same hero-count rule as option titles. With tituloMinHerois 4, only Herois of 4
                 // or 5 leads to choosing a recipient.
-                var somaHerois = Enumerable.Range(tituloMinHerois, 6 - tituloMinHerois)
+                var herois = Enumerable.Range(tituloMinHerois, 6 - tituloMinHerois)
                     .Select(n => (n, "SIM")).ToArray();
-                sx.E("TituloFinal", A.Comparar(Herois, somaHerois)).Vai("SIM", "TituloFinalQuem").Depois("Aviso");
-                sx.E("TituloFinalQuem", A.EscolherHeroi(p + "_TITULO", "Quem")).Depois("TituloFinalDar");
-                sx.E("TituloFinalDar", A.DarTitulo(Base.Titulo(tituloFinal), "Quem")).Depois("Aviso");
+                r.E("TituloFinal", A.Comparar(Herois, herois)).Vai("SIM", "TituloFinalQuem").Depois("Aviso");
+                r.E("TituloFinalQuem", A.EscolherHeroi(p + "_TITULO", "Quem")).Depois("TituloFinalDar");
+                r.E("TituloFinalDar", A.DarTitulo(Base.Titulo(tituloFinal), "Quem")).Depois("Aviso");
             }
 
             // Aviso broadcasts the given event, which the adventure machine listens for as a
             // global. A null aviso leaves the state empty and it simply continues.
-            sx.E("Aviso", aviso != null ? new FsmStateAction[] { A.Avisar(aviso) } : new FsmStateAction[0]).Depois("Fim");
-            sx.E("Fim", A.EsconderNo(), A.FimRoteiro());
-            sx.Aplicar("Espera");
+            r.E("Aviso", aviso != null ? new FsmStateAction[] { A.Avisar(aviso) } : new FsmStateAction[0]).Depois("Fim");
+            r.E("Fim", A.EsconderNo(), A.FimRoteiro());
+            r.Aplicar("Espera");
             return go;
         }
 
@@ -727,24 +727,24 @@ namespace JiMEHistorias
         static GameObject SomenteHeroi(string nome, string molde, string p, HeroModel heroi, string aviso, params Op[] ops)
         {
             var go = Base.Molde(molde, nome);
-            var sx = new Roteiro(go.GetComponent<PlayMakerFSM>()).Int("Resultado", 0).Int("Quem", 0).Int("IndiceHeroi", 0);
-            sx.Global("REVEALED", "Confere");
-            sx.E("Espera").Depois("Clique");
+            var r = new Roteiro(go.GetComponent<PlayMakerFSM>()).Int("Resultado", 0).Int("Quem", 0).Int("IndiceHeroi", 0);
+            r.Global("REVEALED", "Confere");
+            r.E("Espera").Depois("Clique");
             // IndiceHeroi is filled by TemHeroi with the hero's index, and Compara checks the
             // chosen Quem against it.
-            sx.E("Confere", A.TemHeroi(heroi, "SIM", "NAO", "IndiceHeroi")).Vai("SIM", "Revelado").Vai("NAO", "Some");
-            sx.E("Some", A.EsconderNo(), A.FimProcessamento()).Depois("Fim");
-            sx.E("Revelado", A.Msg(p + "_INICIO")).Depois("Processado");
-            sx.E("Processado", A.FimProcessamento()).Depois("Clique");
-            sx.E("Clique").Vai("NODE CLICKED", "Quem");
-            sx.E("Quem", A.EscolherHeroi(p + "_QUEM", "Quem")).Depois("ConfereIndice");
-            sx.E("ConfereIndice", A.TemHeroi(heroi, "SIM", "NAO", "IndiceHeroi")).Vai("SIM", "Compara").Vai("NAO", "Clique");
-            sx.E("Compara", A.IntIgual("Quem", "IndiceHeroi", "IGUAL", "OUTRO")).Vai("IGUAL", "Escolha").Vai("OUTRO", "Recusa");
-            sx.E("Recusa", A.Msg(p + "_SO_ELE")).Depois("Clique");
-            Escolhas(sx, p, "Escolha", "Clique", "Aviso", "", ops);
-            sx.E("Aviso", aviso != null ? new FsmStateAction[] { A.Avisar(aviso) } : new FsmStateAction[0]).Depois("Fim");
-            sx.E("Fim", A.EsconderNo(), A.FimRoteiro());
-            sx.Aplicar("Espera");
+            r.E("Confere", A.TemHeroi(heroi, "SIM", "NAO", "IndiceHeroi")).Vai("SIM", "Revelado").Vai("NAO", "Some");
+            r.E("Some", A.EsconderNo(), A.FimProcessamento()).Depois("Fim");
+            r.E("Revelado", A.Msg(p + "_INICIO")).Depois("Processado");
+            r.E("Processado", A.FimProcessamento()).Depois("Clique");
+            r.E("Clique").Vai("NODE CLICKED", "Quem");
+            r.E("Quem", A.EscolherHeroi(p + "_QUEM", "Quem")).Depois("ConfereIndice");
+            r.E("ConfereIndice", A.TemHeroi(heroi, "SIM", "NAO", "IndiceHeroi")).Vai("SIM", "Compara").Vai("NAO", "Clique");
+            r.E("Compara", A.IntIgual("Quem", "IndiceHeroi", "IGUAL", "OUTRO")).Vai("IGUAL", "Escolha").Vai("OUTRO", "Recusa");
+            r.E("Recusa", A.Msg(p + "_SO_ELE")).Depois("Clique");
+            Escolhas(r, p, "Escolha", "Clique", "Aviso", "", ops);
+            r.E("Aviso", aviso != null ? new FsmStateAction[] { A.Avisar(aviso) } : new FsmStateAction[0]).Depois("Fim");
+            r.E("Fim", A.EsconderNo(), A.FimRoteiro());
+            r.Aplicar("Espera");
             return go;
         }
 
@@ -1275,7 +1275,7 @@ namespace JiMEHistorias
         /// and a factory for its options. Criar uses the same table to create the models, narration
         /// prefixes and builders, so an entry needs no other registration.
         /// </summary>
-        static readonly (string Prefixo, string Chave, bool Pessoa, Func<Op[]> Ops)[] EventosFesta =
+        static readonly (string Prefab, string Chave, bool Pessoa, Func<Op[]> Ops)[] EventosFesta =
         {
             ("FestaEvBarril", "SDA_EV_BARRIL", false, () => new[] { Teste("BEBER", null, new FsmStateAction[] { A.Inimigo("SDA_EV_BARRIL_INIMIGO", rufiao, 1, null) }), Teste("ROLAR") }),
             ("FestaEvCriancas", "SDA_EV_CRIANCAS", true, () => new[] { Teste("BRINCAR"), SemTeste("HISTORIA") }),
@@ -1294,7 +1294,7 @@ namespace JiMEHistorias
         /// uses the key SDA_EV_COGUMELOS2 so its text keys differ from chapter one's
         /// SDA_EV_COGUMELOS.
         /// </summary>
-        static readonly (string Prefixo, string Chave, bool Pessoa, Func<Op[]> Ops)[] EventosFuga =
+        static readonly (string Prefab, string Chave, bool Pessoa, Func<Op[]> Ops)[] EventosFuga =
         {
             ("FugaEvPonte", "SDA_EV_PONTE", false, () => new[] { Teste("ATRAVESSAR"), SemTeste("CONTORNAR") }),
             ("FugaEvEspantalho", "SDA_EV_ESPANTALHO", false, () => new[] { Teste("PASSAR", null, new FsmStateAction[] { A.Inimigo("SDA_EV_ESPANTALHO_INIMIGO", rufiao, 1, null) }), SemTeste("DESVIAR") }),
@@ -1311,7 +1311,7 @@ namespace JiMEHistorias
         /// <summary>
         /// Random events for chapter three, wired the same way as EventosFesta.
         /// </summary>
-        static readonly (string Prefixo, string Chave, bool Pessoa, Func<Op[]> Ops)[] EventosPonei =
+        static readonly (string Prefab, string Chave, bool Pessoa, Func<Op[]> Ops)[] EventosPonei =
         {
             ("PoneiEvBebado", "SDA_EV_BEBADO", true, () => new[] { Teste("CANTAR"), SemTeste("AFASTAR") }),
             ("PoneiEvMenestrel", "SDA_EV_MENESTREL", true, () => new[] { Teste("OUVIR", new FsmStateAction[] { A.Lore(1) }), SemTeste("MOEDA") }),
